@@ -69,10 +69,10 @@ namespace CKEditorForSharePoint
             if (Page.Request.QueryString[PARAM_WEBURL] != null)
                 weburl = Page.Request.QueryString[PARAM_WEBURL];
 
-            // For list requests the web url is read from the "web" parameter rather than "weburl",
-            // so a "weburl" value is overwritten here and becomes null when "web" is absent.
+            // List requests take the web url from the "weburl" parameter that the list and folder
+            // links carry; it is null when "weburl" is absent.
             if (type == TYPE_LIST)
-                weburl = Page.Request.QueryString[TYPE_WEB];
+                weburl = Page.Request.QueryString[PARAM_WEBURL];
 
             // Any other type, including "item", leaves the document as an empty links root.
             if (type == TYPE_WEB)

@@ -50,5 +50,9 @@ namespace Microsoft.SharePoint.WebControls
 
 namespace Microsoft.SharePoint.WebPartPages
 {
-    public abstract class WebPart : System.Web.UI.WebControls.WebParts.WebPart { }
+    public abstract class WebPart : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        /// <summary>Mono's WebPart leaves Direction unimplemented while its rendering reads it: a plain value here.</summary>
+        public override System.Web.UI.WebControls.ContentDirection Direction { get; set; }
+    }
 }

@@ -10,7 +10,7 @@ using Xunit;
 namespace CKEditorForSharePoint.Tests
 {
     /// <summary>
-    /// Lays src/RootFiles out as the hive under a temporary working directory (read with MONO_IOMAP=all),
+    /// Lays the hive out (hive.sh) under a temporary working directory (read with MONO_IOMAP=all),
     /// makes a fresh site collection in the stand-in farm and opens requests in it.
     /// </summary>
     public static class Farm
@@ -24,23 +24,11 @@ namespace CKEditorForSharePoint.Tests
             if (workingDirectory != null)
                 return;
             string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "src", "RootFiles")))
+            while (!File.Exists(Path.Combine(root, "hive.sh")))
                 root = Path.GetDirectoryName(root);
             workingDirectory = Path.Combine(Path.GetTempPath(), "ckeditor-tests-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(root, "src", "RootFiles"), Path.Combine(workingDirectory, Hive));
-            Copy(Path.Combine(root, "stubs", "hive"), Path.Combine(workingDirectory, Hive));
+            System.Diagnostics.Process.Start("bash", "\"" + Path.Combine(root, "hive.sh") + "\" \"" + workingDirectory + "\"").WaitForExit();
             Environment.CurrentDirectory = workingDirectory;
-        }
-
-        private static void Copy(string from, string to)
-        {
-            if (!Directory.Exists(from))
-                return;
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
-            foreach (string folder in Directory.GetDirectories(from))
-                Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
         }
 
         /// <summary>A new site collection with a subweb, opened as the current request.</summary>
