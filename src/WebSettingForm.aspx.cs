@@ -148,6 +148,11 @@ namespace CKEditorForSharePoint
             this.btnResetSettings.Attributes.Add("onclick", "javascript:if(confirm('" + SPUtils.GetResource(this.Web, "SettingsFormResetAllSettingsConfirmQuestion") + "')== false) return false;");
             this.btnLoadSettings.Attributes.Add("onclick", "javascript:if(confirm('" + SPUtils.GetResource(this.Web, "SettingsFormLeadSettingsConfirmQuestion") + "')== false) return false;");
             this.ddlFinderWebUrl.SelectedIndexChanged += new EventHandler(this.ddlFinderWebUrl_SelectedIndexChanged);
+            this.radEnableFunctionYes.CheckedChanged += new EventHandler(this.radEnableFunctionYes_CheckedChanged);
+            this.radInheritYes.CheckedChanged += new EventHandler(this.radInheritYes_CheckedChanged);
+            this.radInheritNo.CheckedChanged += new EventHandler(this.radInheritNo_CheckedChanged);
+            this.radEnableCKFinderYes.CheckedChanged += new EventHandler(this.radEnableCKFinderYes_CheckedChanged);
+            this.radEnableCKFinderNo.CheckedChanged += new EventHandler(this.radEnableCKFinderNo_CheckedChanged);
 
             #endregion
 
@@ -1697,7 +1702,7 @@ namespace CKEditorForSharePoint
                         SPUtils.DeletePropertyBagValue(SPContext.Current.Web, propertyBagKey);
 
                     // ckeditorsettings_debugger_[id]
-                    SPUtils.SetPropertyBagValue(SPContext.Current.Site.RootWeb, "ckeditorsettings_debugger_" + this.currentID, this.cbDebugger.Checked.ToString());
+                    SPUtils.SetPropertyBagValue(SPContext.Current.Web, "ckeditorsettings_debugger_" + this.currentID, this.cbDebugger.Checked.ToString());
                 }
             }
 

@@ -50,6 +50,8 @@ namespace CKEditorForSharePoint.Tests
         {
             string siteToolbar = new Browser().Get(SitePage).Field("tbToolbar");
             Browser page = new Browser().Get(WebPage);
+            page.Submit(null, Fields("Inherit", "radInheritYes"), "radInheritYes").Submit("btnOK");
+            page.Get(WebPage);
             Assert.Contains("disabled", Regex.Match(page.Html, "<textarea[^>]*name=\"tbToolbar\"[^>]*>").Value);
 
             page.Submit(null, Fields("Inherit", "radInheritNo"), "radInheritNo");
@@ -62,6 +64,21 @@ namespace CKEditorForSharePoint.Tests
 
             page.Submit("btnLoadSettings");
             Assert.Equal(siteToolbar, page.Field("tbToolbar"));
+        }
+    }
+
+    public class DebuggerFlagTests
+    {
+        [Fact]
+        public void WebScopeDebuggerFlagReadsBackOnAWebWithItsOwnSettings()
+        {
+            Browser page = new Browser().Get("/sub/_layouts/CKEditorForSharePoint/WebSettingForm.aspx?Scope=Web");
+            page.Submit(null, new Dictionary<string, string> { { "Inherit", "radInheritNo" } }, "radInheritNo");
+            page.Submit("btnOK", new Dictionary<string, string> { { "cbDebugger", "on" } });
+            Assert.Equal(HttpStatusCode.Redirect, page.Status);
+
+            page = new Browser().Get("/sub/_layouts/CKEditorForSharePoint/WebSettingForm.aspx?Scope=Web");
+            Assert.Equal("on", page.Field("cbDebugger"));
         }
     }
 
