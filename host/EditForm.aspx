@@ -1,4 +1,5 @@
 <%@ Page Language="C#" %>
+<%-- Example host: a list item form with a rich-text field, as SharePoint renders one. --%>
 <%@ Import Namespace="Microsoft.SharePoint" %>
 <script runat="server">
     // A list item form: the rich-text field's RichTextMode comes from the query (Compatible by default).

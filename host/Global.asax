@@ -1,4 +1,5 @@
 <%@ Application Language="C#" %>
+<%-- Example host: a plain stand-in for SharePoint at deployment and activation. --%>
 <%@ Import Namespace="Microsoft.SharePoint" %>
 <%@ Import Namespace="Microsoft.SharePoint.Administration" %>
 <%@ Import Namespace="CKEditorForSharePoint" %>

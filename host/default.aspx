@@ -1,4 +1,5 @@
 <%@ Page Language="C#" %>
+<%-- Example host: a web part page, with the part of SharePoint's tool pane that the web part needs. --%>
 <%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
 <script runat="server">
     // The tool pane's part, as SharePoint plays it: in edit mode (?ToolPaneView=2) the web part's editor

@@ -64,6 +64,28 @@ namespace CKEditorForSharePoint.Tests
         }
 
         [Fact]
+        public void SolutionInstalledReplacesTheEditorPagesAndUninstalledRestoresThemAndClearsSettings()
+        {
+            SPSite site = Farm.NewSite();
+            string layouts = Farm.Hive + "TEMPLATE/LAYOUTS/";
+            string original = File.ReadAllText(layouts + "htmledit.aspx");
+            string key = "ckeditorsettings_inherit_" + site.RootWeb.ID;
+            site.RootWeb.Properties[key] = "False";
+
+            new FeatureReceiver().FeatureInstalled(new SPFeatureReceiverProperties());
+            Assert.Equal(File.ReadAllText(layouts + "htmledit_new.aspx"), File.ReadAllText(layouts + "htmledit.aspx"));
+            Assert.Equal(File.ReadAllText(layouts + "RTE2PUEditor_new.aspx"), File.ReadAllText(layouts + "RTE2PUEditor.aspx"));
+            Assert.Equal(original, File.ReadAllText(layouts + "htmledit_old.aspx"));
+            // As hive.sh does for the pages: File.Exists sees the backup only under its literal Windows name.
+            string backup = layouts + "htmledit_old.aspx";
+            System.Diagnostics.Process.Start("ln", "-s \"" + backup + "\" \"" + backup.Replace('/', '\\') + "\"").WaitForExit();
+
+            new FeatureReceiver().FeatureUninstalling(new SPFeatureReceiverProperties());
+            Assert.Equal(original, File.ReadAllText(layouts + "htmledit.aspx"));
+            Assert.True(string.IsNullOrEmpty(site.RootWeb.Properties[key]));
+        }
+
+        [Fact]
         public void ConfigurationForPatchedPagesHasOneEntryPerWeb()
         {
             SPSite site = Farm.NewSite();
