@@ -62,7 +62,7 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get; private set; }
         public string Title { get; private set; }
-        public bool Hidden { get; set; }
+        public bool Hidden { get; private set; }
         public SPListTemplateType BaseTemplate { get; private set; }
         public SPFolder RootFolder { get; private set; }
         public SPListItemCollection Items { get { return new SPListItemCollection(this, RootFolder, AllItems); } }
