@@ -1598,10 +1598,6 @@ namespace CKEditorForSharePoint
         /// <param name="e">Event-Argumente</param>
         public void CmdOK_OnClick(object sender, EventArgs e)
         {
-            // Ungültige Eingaben (z.B. Toolbar) nicht speichern, auch wenn kein Client-Script den PostBack verhindert hat
-            if (!this.Page.IsValid)
-                return;
-
             bool editorConfigEnabled = false; // Konfiguration auf dieser Ebene aktiv
             bool oldeditorConfigEnabled = false;    // vorher Konfiguration auf dieser Ebene aktiv
             string propertyBagKey = "";

@@ -28,10 +28,14 @@ namespace CKEditorForSharePoint.Tests
         public string Location { get; private set; }
         private string path;
 
-        public Browser Get(string path)
+        /// <summary>Gets the page; with a browser's user agent, ASP.NET renders the script it keeps from clients without it.</summary>
+        public Browser Get(string path, string userAgent = null)
         {
             this.path = path;
-            return Send(new HttpRequestMessage(HttpMethod.Get, Url(path)));
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, Url(path));
+            if (userAgent != null)
+                request.Headers.TryAddWithoutValidation("User-Agent", userAgent);
+            return Send(request);
         }
 
         /// <summary>Posts the page's form back, as a click on the button named (or a change of the control named as event target).</summary>

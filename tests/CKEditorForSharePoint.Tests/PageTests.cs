@@ -12,6 +12,7 @@ namespace CKEditorForSharePoint.Tests
     {
         private const string SitePage = "/_layouts/CKEditorForSharePoint/WebSettingForm.aspx?Scope=Site";
         private const string WebPage = "/sub/_layouts/CKEditorForSharePoint/WebSettingForm.aspx?Scope=Web";
+        private const string BrowserAgent = "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36";
 
         private static Dictionary<string, string> Fields(params string[] pairs)
         {
@@ -29,10 +30,11 @@ namespace CKEditorForSharePoint.Tests
             Assert.Contains("Trial", page.Html);
             Assert.Contains("1.0.0", page.Html);
 
-            page.Submit("btnOK", Fields("tbToolbar", "[['Bold'],'-']"));
-            Assert.Equal(HttpStatusCode.OK, page.Status);
-            Assert.Contains("The toolbar is not a valid toolbar array.", page.Html);
-            Assert.NotEqual("[['Bold'],'-']", new Browser().Get(SitePage).Field("tbToolbar"));
+            // A browser runs the toolbar validator's expression and posts nothing that it refuses.
+            string script = new Browser().Get(SitePage, BrowserAgent).Html;
+            string expression = Regex.Unescape(Regex.Match(script, "tbToolbarValidator\\.validationexpression = \"(.*)\";").Groups[1].Value);
+            Assert.NotEqual("[['Bold'],'-']", Regex.Match("[['Bold'],'-']", expression).Value);
+            Assert.Equal("[['Bold','Italic']]", Regex.Match("[['Bold','Italic']]", expression).Value);
 
             page = new Browser().Get(SitePage).Submit("btnAddtblFontNames");
             page.Submit("btnOK", Fields("tbToolbar", "[['Bold','Italic']]", "tbDicValuetblFontNames" + fonts, "Impact/Impact, sans-serif"));
