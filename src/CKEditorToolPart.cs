@@ -30,8 +30,9 @@ namespace CKEditorForSharePoint
             string application = "";
 
             string wholeConfigXml = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);
-            int iajax = wholeConfigXml.IndexOf("ajax", wholeConfigXml.IndexOf("<extraPlugins type=\"string\">"));
-            if (iajax == -1 || iajax > wholeConfigXml.IndexOf("ajax", wholeConfigXml.IndexOf("</extraPlugins>")))
+            int iplugins = wholeConfigXml.IndexOf("<extraPlugins type=\"string\">");
+            int iajax = iplugins == -1 ? -1 : wholeConfigXml.IndexOf("ajax", iplugins);
+            if (iplugins != -1 && (iajax == -1 || iajax > wholeConfigXml.IndexOf("</extraPlugins>")))
                 wholeConfigXml = wholeConfigXml.Insert(wholeConfigXml.IndexOf("<extraPlugins type=\"string\">") + "<extraPlugins type=\"string\">".Length, "ajax,");
             string ckFinderConfigXml = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
             SPUtils.BuildConfigStringFromXml(wholeConfigXml, ref baseConfig, ref application);

@@ -89,9 +89,10 @@ colorButton_foreStyle :
 
             string configStr  = GetEditorConfig(web, "ckeditorsettings_config_", "ckeditorsettings_site_config_");
             
-            int ajaxIndex = configStr.IndexOf("ajax",configStr.IndexOf("<extraPlugins type=\"string\">"));
+            int pluginsIndex = configStr.IndexOf("<extraPlugins type=\"string\">");
+            int ajaxIndex = pluginsIndex == -1 ? -1 : configStr.IndexOf("ajax", pluginsIndex);
             
-            if (ajaxIndex == -1 || ajaxIndex > configStr.IndexOf("ajax", configStr.IndexOf("</extraPlugins>")))
+            if (pluginsIndex != -1 && (ajaxIndex == -1 || ajaxIndex > configStr.IndexOf("</extraPlugins>")))
                 configStr = configStr.Insert(configStr.IndexOf("<extraPlugins type=\"string\">") + "<extraPlugins type=\"string\">".Length, "ajax,");
                 
 
@@ -151,7 +152,7 @@ var config = {{}};
 return config;
 }}", configUSERCode);
 
-                if (page.AppRelativeVirtualPath.Contains("htmledit.aspx") || page.AppRelativeVirtualPath.Contains("RTE2PUEditor.aspx"))         
+                if ((page.AppRelativeVirtualPath.Contains("htmledit.aspx") || page.AppRelativeVirtualPath.Contains("RTE2PUEditor.aspx")) && SPFarm.Local.BuildVersion.Major != 14)         
                     scriptnew += " editorHTML = ";
 
                 if (SPFarm.Local.BuildVersion.Major == 14)  // SP 2010
@@ -433,6 +434,7 @@ resizeWindow();
                                     configUSERCode = (!string.IsNullOrEmpty(configUSERCode)) ? configUSERCode.Replace("\r", "").Replace("\n", "") : configUSERCode;
 
                                     tabConf+="!"+bActivated.ToString()+"|"+confStr+"/"+web.Title+"|"+web.Url+"|"+configReplace+"|"+configUSERCode;
+                                    web.Dispose();
                                 }
                             }
                         }
@@ -581,7 +583,10 @@ resizeWindow();
             {
 
                 foreach (SPWeb subWeb in web.Webs)
+                {
                     EnableRibbon(subWeb, newValue, inherit);
+                    subWeb.Dispose();
+                }
             }
         }
 
@@ -809,6 +814,8 @@ resizeWindow();
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(burningStream);
+                burningStream.Close();
+                wc.Dispose();
                 XmlElement root = doc.DocumentElement;
                 release = GetVersionFromXmlNode(root);
             }
@@ -871,6 +878,7 @@ resizeWindow();
                     XmlDocument doc = new XmlDocument();
                     doc.XmlResolver = null;
                     doc.Load(xmlStream);
+                    xmlStream.Close();
                     XmlNode node = doc.DocumentElement.SelectSingleNode("releases");
                     foreach (XmlNode childNode in node.ChildNodes)
                     {
@@ -892,6 +900,7 @@ resizeWindow();
                         }
                     }
                 }
+                wc.Dispose();
 
                 using (SPSite webSite = SpSecurityHelper.GetElevatedSite(SPContext.Current.Site))
                 {

@@ -29,6 +29,7 @@ namespace CKEditorForSharePoint
         {
             // Disabling CatchAccessDeniedException makes access denial throw
             // UnauthorizedAccessException here instead of redirecting to the access denied page.
+            bool catchAccessDeniedException = site.CatchAccessDeniedException;
             site.CatchAccessDeniedException = false;
             try
             {
@@ -49,6 +50,10 @@ namespace CKEditorForSharePoint
                 });
 
                 return sysToken;
+            }
+            finally
+            {
+                site.CatchAccessDeniedException = catchAccessDeniedException;
             }
         }
     }

@@ -32,9 +32,9 @@ namespace CKEditorForSharePoint
 				return defaultValue;
 
 			if (pathNode.FirstChild != null)
-				return pathNode.FirstChild.Value;
+				return pathNode.FirstChild.Value ?? defaultValue;
 			else if (pathNode != null)
-				return pathNode.Value;
+				return pathNode.Value ?? defaultValue;
 			else return defaultValue;
 		}
 
