@@ -38,7 +38,17 @@ namespace CKEditorForSharePoint
             if (fileUploader.FileBytes.Length == 0 || string.IsNullOrEmpty(fileUploader.FileName))
                 return;
 
-            using (SPSite site = SpSecurityHelper.GetElevatedSite(SPContext.Current.Site))
+            // Only the style sheets and scripts that the settings page asks for are stored.
+            string extension = System.IO.Path.GetExtension(fileUploader.FileName).ToLowerInvariant();
+            if (extension != ".css" && extension != ".js")
+            {
+                errorLabel.Visible = true;
+                errorLabel.Text = SPUtils.GetResource(SPContext.Current.Web, "FileUploadTypeNotAllowed");
+                return;
+            }
+
+            // Opened with the current user's rights, so only a user who may add files to the library stores one.
+            using (SPSite site = new SPSite(SPContext.Current.Site.ID))
             {
                 using (SPWeb web = site.RootWeb)
                 {

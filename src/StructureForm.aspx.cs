@@ -148,6 +148,7 @@ namespace CKEditorForSharePoint
                             node.Attributes.Append(attr);
                         }
                         catch { }
+                        subWeb.Dispose();
                     }
 
                     foreach (SPList list in web.Lists)

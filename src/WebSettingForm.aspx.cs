@@ -897,10 +897,16 @@ namespace CKEditorForSharePoint
                 foreach (SPWeb tmpWeb in SPContext.Current.Site.AllWebs)
                 {
                     this.ddlFinderWebUrl.Items.Add(new ListItem(tmpWeb.ServerRelativeUrl, tmpWeb.ServerRelativeUrl));
+                    tmpWeb.Dispose();
                 }
             }
             catch { }
-            this.ddlFinderWebUrl.SelectedValue = finderWebUrl;
+            try
+            {
+                // A stored web that no longer exists leaves the blank item selected.
+                this.ddlFinderWebUrl.SelectedValue = finderWebUrl;
+            }
+            catch { }
 
             // Falls vorhanden die PictureLibraries zur selektierten WebUrl holen
             this.ddlFinderListUrl.Items.Clear();
@@ -1506,6 +1512,8 @@ namespace CKEditorForSharePoint
             Stream stream = client.OpenRead(SPContext.Current.Web.Url + "/_layouts/CKEditorForSharePoint/ConfigXml.xml");
             XmlDocument doc = new XmlDocument();
             doc.Load(stream);
+            stream.Close();
+            client.Dispose();
             string InnerXml = doc.InnerXml;
             // tbToolbar im WebSettingForm.aspx mit Inhalt der XML-Datei füllen
             this.tbToolbar.Text = XmlUtil.GetNodeValue(doc, "CKEditor/toolbar", "");
@@ -1524,6 +1532,8 @@ namespace CKEditorForSharePoint
             Stream stream = client.OpenRead(SPContext.Current.Web.Url + "/_layouts/CKEditorForSharePoint/ConfigXml.xml");
             XmlDocument doc = new XmlDocument();
             doc.Load(stream);
+            stream.Close();
+            client.Dispose();
             string InnerXml = doc.InnerXml;
             // tbToolbarBasic im WebSettingForm.aspx mit Inhalt der XML-Datei füllen
             this.tbToolbarBasic.Text = XmlUtil.GetNodeValue(doc, "CKEditor/toolbar_basic", "");
@@ -1543,6 +1553,8 @@ namespace CKEditorForSharePoint
             Stream stream = client.OpenRead(SPContext.Current.Web.Url + "/_layouts/CKEditorForSharePoint/ConfigXml.xml");
             XmlDocument doc = new XmlDocument();
             doc.Load(stream);
+            stream.Close();
+            client.Dispose();
             string InnerXml = doc.InnerXml;
             //Sonstige Felder der WebForm neu besetzen
             GetEditorConfig(InnerXml);

@@ -150,7 +150,7 @@ namespace CKEditorForSharePoint.Tests
         }
 
         [Fact]
-        public void SameNameLandsTwiceUnderTwoNamesAndEmptyChangesNothing()
+        public void SameNameLandsTwiceUnderTwoNamesAndEmptyOrAPageChangesNothing()
         {
             int before = StoredFiles();
             string first = new Browser().Get(UploadPage).Upload("btnUpload", "fileUploader", "style.css", new byte[] { 98, 111, 100, 121 }).Html;
@@ -164,6 +164,11 @@ namespace CKEditorForSharePoint.Tests
 
             string empty = new Browser().Get(UploadPage).Upload("btnUpload", "fileUploader", "empty.css", new byte[0]).Html;
             Assert.DoesNotContain("opener.document", empty);
+            Assert.Equal(before + 2, StoredFiles());
+
+            string page = new Browser().Get(UploadPage).Upload("btnUpload", "fileUploader", "page.aspx", new byte[] { 98, 111, 100, 121 }).Html;
+            Assert.DoesNotContain("opener.document", page);
+            Assert.Contains("Only .css and .js files can be uploaded.", page);
             Assert.Equal(before + 2, StoredFiles());
         }
     }

@@ -143,6 +143,12 @@ namespace CKEditorForSharePoint.RootFiles.Resources {
             }
         }
         
+        internal static string FileUploadTypeNotAllowed {
+            get {
+                return ResourceManager.GetString("FileUploadTypeNotAllowed", resourceCulture);
+            }
+        }
+        
         internal static string LicenseFormErrorActivation {
             get {
                 return ResourceManager.GetString("LicenseFormErrorActivation", resourceCulture);
