@@ -16,7 +16,7 @@ namespace CKEditorForSharePoint
         {
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPSite collection = (SPSite)properties.Feature.Parent)
+                using (SPSite collection = new SPSite(((SPSite)properties.Feature.Parent).ID))
                 {
                     using (SPWeb web = collection.OpenWeb())
                     {
@@ -51,6 +51,7 @@ namespace CKEditorForSharePoint
                             //save bag property
                             SPUtils.SetPropertyBagValue(web, propertyBagKeyConfig, all);
                         }
+                        fileStreamConfig.Close();
 
                         //add site property
                         try
@@ -74,7 +75,7 @@ namespace CKEditorForSharePoint
         {
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPSite collection = (SPSite)properties.Feature.Parent)
+                using (SPSite collection = new SPSite(((SPSite)properties.Feature.Parent).ID))
                 {
                     using (SPWeb web = collection.OpenWeb())
                     {
@@ -211,7 +212,9 @@ namespace CKEditorForSharePoint
                                     {
                                         allWebs = web;
                                         removeSettings(allWebs);
+                                        web.Dispose();
                                     }
+                                    allSite.Dispose();
                                 }
                             }
                         }
@@ -231,7 +234,9 @@ namespace CKEditorForSharePoint
                                     {
                                         allWebs = web;
                                         removeSettings(allWebs);
+                                        web.Dispose();
                                     }
+                                    allSite.Dispose();
                                 }
                             }
                         }
@@ -289,6 +294,7 @@ namespace CKEditorForSharePoint
                 int indexOf;
                 StreamReader srConfig = new StreamReader(defaultPath);
                 string allText = srConfig.ReadToEnd();
+                srConfig.Close();
                 string start = "// Start CKEditorForSharePoint";
                 if (allText.Contains(start))
                     return;
@@ -348,7 +354,6 @@ namespace CKEditorForSharePoint
                 sbConfig.AppendLine(start).AppendLine(createclosed5).AppendLine(end);
                 last += find.Length;
                 sbConfig.AppendLine(allText.Substring(last));
-                srConfig.Close();
 
                 StreamWriter swConfig = new StreamWriter(defaultPath, false);
                 swConfig.WriteLine(sbConfig.ToString());
@@ -371,6 +376,7 @@ namespace CKEditorForSharePoint
             {
                 StreamReader sr = new StreamReader(defaultPath);
                 string allText = sr.ReadToEnd();
+                sr.Close();
                 string start = "// Start CKEditorForSharePoint";
                 if (allText.Contains(start))
                     return;
@@ -382,7 +388,6 @@ namespace CKEditorForSharePoint
                 sb.Append(allText.Substring(0, last));
                 sb.AppendLine(start).AppendLine(findStringText).AppendLine(end);
                 sb.AppendLine(allText.Substring(last));
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -399,12 +404,13 @@ namespace CKEditorForSharePoint
             log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
             if (!File.Exists(defaultPath))
                 return;
-            string runatFunctionAdd = "<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\tthis.Page.ClientScript.RegisterStartupScript(this.Page.GetType(), \"CKEditorConfigScript\", string.Format(\"var CKTabConfig =\\\"{0}\\\";\", SPUtils.ReadConfugurationForCKEditro()), true);\r\n\t}\r\n</script>";
+            string runatFunctionAdd = "<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\tthis.Page.ClientScript.RegisterStartupScript(this.Page.GetType(), \"CKEditorConfigScript\", string.Format(\"var CKTabConfig =\\\"{0}\\\";\", Microsoft.SharePoint.Utilities.SPHttpUtility.EcmaScriptStringLiteralEncode(SPUtils.ReadConfugurationForCKEditro())), true);\r\n\t}\r\n</script>";
             string registerAdd = @"<%@ Register TagPrefix=""my"" Assembly=""CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8"" Namespace=""CKEditorForSharePoint"" %>";
             try
             {
                 StreamReader srOPR = new StreamReader(defaultPath);
                 string allText = srOPR.ReadToEnd();
+                srOPR.Close();
                 StringBuilder sbOPR = new StringBuilder();
                 string start = "<%-- Start CKEditorForSharePoint --%>";
                 if (allText.Contains(start))
@@ -420,7 +426,6 @@ namespace CKEditorForSharePoint
                 sbOPR.AppendLine(allText.Substring(indexMaster, end2IndexMaster - indexMaster));
                 sbOPR.AppendLine(start).AppendLine(runatFunctionAdd).AppendLine(end);
                 sbOPR.AppendLine(allText.Substring(end2IndexMaster));
-                srOPR.Close();
 
                 StreamWriter swOPR = new StreamWriter(defaultPath, false);
                 swOPR.WriteLine(sbOPR.ToString());
@@ -437,13 +442,14 @@ namespace CKEditorForSharePoint
             log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
             if (!File.Exists(defaultPath))
                 return;
-            string configScriptText5 = "<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\t\tSPSite spSite = SPContext.Current.Site;\r\n\t\t\tstring spSiteURL = spSite.Url;\r\n\t\t\tstring tabConf = spSiteURL;\r\n\t\t\tif (SPContext.Current.SiteFeatures[new Guid(Constants.CKEDITOR_FEATURE_ID)] != null)\r\n\t\t\t\ttabConf = \"1|\" + tabConf + \"|\" + tabConf;\r\n\t\t\telse\r\n\t\t\t\ttabConf = \"0|\" + tabConf + \"|\" + tabConf;\r\n\t\t\ttry\r\n\t\t\t{\r\n\t\t\t\tint isActiveOnWeb = 0;\r\n\t\t\t\tstring languageCode = string.Empty\r\n\t\t\t\t\t, linkbrowserPath = string.Empty\r\n\t\t\t\t\t, configStr = string.Empty\r\n\t\t\t\t\t, configStrBasic = string.Empty\r\n\t\t\t\t\t, userConfigStr = string.Empty\r\n\t\t\t\t\t, finderConfigStr = string.Empty\r\n\t\t\t\t\t, customConfig = string.Empty;\r\n\t\t\t\tforeach (SPWeb web in spSite.AllWebs)\r\n\t\t\t\t{\r\n\t\t\t\t\tisActiveOnWeb = SPUtils.EditorActivatedOnWeb(web) ? 1 : 0;\r\n\t\t\t\t\tlanguageCode = web.Locale.TwoLetterISOLanguageName;\r\n\t\t\t\t\tlinkbrowserPath = SPUrlUtility.CombineUrl(web.Url, \"/_layouts/CKEditorForSharePoint/Structure.aspx\");\r\n\t\t\t\t\tconfigStr = string.Format(Constants.CONFIG_FULL_CONTENT, languageCode, linkbrowserPath);\r\n\t\t\t\t\tuserConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);\r\n\t\t\t\t\tfinderConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);\r\n\t\t\t\t\tstring serverRelativeUrl = web.ServerRelativeUrl;\r\n\t\t\t\t\tif (serverRelativeUrl.EndsWith(\"/\"))\r\n\t\t\t\t\t\tserverRelativeUrl = serverRelativeUrl.Substring(0, serverRelativeUrl.Length - 1);\r\n\t\t\t\t\tSPUtils.BuildConfigStringFromXml(userConfigStr, ref configStr, ref configStrBasic);\r\n\t\t\t\t\tif (!String.IsNullOrEmpty(finderConfigStr))\r\n\t\t\t\t\t\tif (configStr != null && configStr != string.Empty)\r\n\t\t\t\t\t\t\tconfigStr = configStr.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \", \");\r\n\t\t\t\t\t\telse\r\n\t\t\t\t\t\t\tconfigStr = \"{ \" + string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \" }\";\r\n\t\t\t\t\tcustomConfig = SPUtils.GetCustomConfigStringFromXml(userConfigStr);\r\n\t\t\t\t\tconfigStr = !string.IsNullOrEmpty(configStr) ? configStr.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStr;\r\n\t\t\t\t\tconfigStrBasic = !string.IsNullOrEmpty(configStrBasic) ? configStrBasic.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStrBasic;\r\n\t\t\t\t\tcustomConfig = !string.IsNullOrEmpty(customConfig) ? customConfig.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : customConfig;\r\n\t\t\t\t\ttabConf += \"!\" + isActiveOnWeb.ToString() + \"|\" + spSiteURL + \"/\" + web.Title + \"|\" + web.Url +\"|\" + configStr + \"|\" + customConfig;\r\n\t\t\t\t}\r\n\t\t\t}\r\n\t\t\tcatch { }\r\n\t\t\tstring script = string.Format(\"var CKTabConfig =\\\"{0}\\\";\", tabConf);\r\n\t\t\tthis.Page.ClientScript.RegisterClientScriptBlock(this.Page.GetType(), \"CKEditorConfigScript\", script, true);\r\n\t}\r\n  </script>";
+            string configScriptText5 = "<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\t\tSPSite spSite = SPContext.Current.Site;\r\n\t\t\tstring spSiteURL = spSite.Url;\r\n\t\t\tstring tabConf = spSiteURL;\r\n\t\t\tif (SPContext.Current.SiteFeatures[Constants.CKEDITOR_FEATURE_ID] != null)\r\n\t\t\t\ttabConf = \"1|\" + tabConf + \"|\" + tabConf;\r\n\t\t\telse\r\n\t\t\t\ttabConf = \"0|\" + tabConf + \"|\" + tabConf;\r\n\t\t\ttry\r\n\t\t\t{\r\n\t\t\t\tint isActiveOnWeb = 0;\r\n\t\t\t\tstring languageCode = string.Empty\r\n\t\t\t\t\t, linkbrowserPath = string.Empty\r\n\t\t\t\t\t, configStr = string.Empty\r\n\t\t\t\t\t, configStrBasic = string.Empty\r\n\t\t\t\t\t, userConfigStr = string.Empty\r\n\t\t\t\t\t, finderConfigStr = string.Empty\r\n\t\t\t\t\t, customConfig = string.Empty;\r\n\t\t\t\tforeach (SPWeb web in spSite.AllWebs)\r\n\t\t\t\t{\r\n\t\t\t\t\tisActiveOnWeb = SPUtils.EditorActivatedOnWeb(web) ? 1 : 0;\r\n\t\t\t\t\tlanguageCode = web.Locale.TwoLetterISOLanguageName;\r\n\t\t\t\t\tlinkbrowserPath = SPUrlUtility.CombineUrl(web.Url, \"/_layouts/CKEditorForSharePoint/Structure.aspx\");\r\n\t\t\t\t\tconfigStr = string.Format(Constants.CONFIG_FULL_CONTENT, languageCode, linkbrowserPath);\r\n\t\t\t\t\tuserConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);\r\n\t\t\t\t\tfinderConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);\r\n\t\t\t\t\tstring serverRelativeUrl = web.ServerRelativeUrl;\r\n\t\t\t\t\tif (serverRelativeUrl.EndsWith(\"/\"))\r\n\t\t\t\t\t\tserverRelativeUrl = serverRelativeUrl.Substring(0, serverRelativeUrl.Length - 1);\r\n\t\t\t\t\tSPUtils.BuildConfigStringFromXml(userConfigStr, ref configStr, ref configStrBasic);\r\n\t\t\t\t\tif (!String.IsNullOrEmpty(finderConfigStr))\r\n\t\t\t\t\t\tif (configStr != null && configStr != string.Empty)\r\n\t\t\t\t\t\t\tconfigStr = configStr.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \", \");\r\n\t\t\t\t\t\telse\r\n\t\t\t\t\t\t\tconfigStr = \"{ \" + string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \" }\";\r\n\t\t\t\t\tcustomConfig = SPUtils.GetCustomConfigStringFromXml(userConfigStr);\r\n\t\t\t\t\tconfigStr = !string.IsNullOrEmpty(configStr) ? configStr.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStr;\r\n\t\t\t\t\tconfigStrBasic = !string.IsNullOrEmpty(configStrBasic) ? configStrBasic.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStrBasic;\r\n\t\t\t\t\tcustomConfig = !string.IsNullOrEmpty(customConfig) ? customConfig.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : customConfig;\r\n\t\t\t\t\ttabConf += \"!\" + isActiveOnWeb.ToString() + \"|\" + spSiteURL + \"/\" + web.Title + \"|\" + web.Url +\"|\" + configStr + \"|\" + customConfig;\r\n\t\t\t\t\tweb.Dispose();\r\n\t\t\t\t}\r\n\t\t\t}\r\n\t\t\tcatch { }\r\n\t\t\tstring script = string.Format(\"var CKTabConfig =\\\"{0}\\\";\", SPHttpUtility.EcmaScriptStringLiteralEncode(tabConf));\r\n\t\t\tthis.Page.ClientScript.RegisterClientScriptBlock(this.Page.GetType(), \"CKEditorConfigScript\", script, true);\r\n\t}\r\n  </script>";
             string registerEdit5 = @"<%@ Register TagPrefix=""my"" Assembly=""CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8"" Namespace=""CKEditorForSharePoint"" %> <%@ Register Tagprefix=""SharePoint"" Namespace=""Microsoft.SharePoint.WebControls"" Assembly=""Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c"" %> <%@ Register Tagprefix=""Utilities"" Namespace=""Microsoft.SharePoint.Utilities"" Assembly=""Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c"" %> <%@ Import Namespace=""Microsoft.SharePoint"" %>";
             string includeEdit5 = @"<SPSWC:ExternalHtmlResourceElement runat=""server"" HtmlElement=""Script"" FileContext=""SharedScript"" FileName=""../ckeditor/ckeditor.js"" />";
             try
             {
                 StreamReader sr = new StreamReader(defaultPath);
                 string allText = sr.ReadToEnd();
+                sr.Close();
                 StringBuilder sb = new StringBuilder();
                 string start = "<%-- Start CKEditorForSharePoint --%>";
                 if (allText.Contains(start))
@@ -459,7 +465,6 @@ namespace CKEditorForSharePoint
                 sb.AppendLine(allText.Substring(indexOf, index2 - indexOf));
                 sb.AppendLine(start).AppendLine(includeEdit5).AppendLine(end);
                 sb.AppendLine(allText.Substring(index2));
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -487,6 +492,7 @@ namespace CKEditorForSharePoint
             {
                 StreamReader sr = new StreamReader(defaultPath);
                 string allText = sr.ReadToEnd();
+                sr.Close();
                 string start = "// Start CKEditorForSharePoint";
                 if (allText.Contains(start))
                     return;
@@ -525,7 +531,6 @@ namespace CKEditorForSharePoint
                 sb.AppendLine(start).AppendLine(findStringClickCloseCancel).AppendLine(end);
 
                 sb.AppendLine(allText.Substring(indexOf));
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -551,6 +556,7 @@ namespace CKEditorForSharePoint
             {
                 StreamReader sr = new StreamReader(defaultPath);
                 string allText = sr.ReadToEnd();
+                sr.Close();
                 string start = "// Start CKEditorForSharePoint";
                 if (allText.Contains(start))
                     return;
@@ -562,7 +568,7 @@ namespace CKEditorForSharePoint
                 int indexOf = 0;
                 find = "=varWebPart.Properties.Item(nameSpace).Value";
                 last = allText.IndexOf(find);
-                sb.AppendLine(findStringTextBegin);
+                sb.AppendLine(start).AppendLine(findStringTextBegin).AppendLine(end);
                 sb.AppendLine(allText.Substring(indexOf, last - indexOf));
                 sb.AppendLine(start).AppendLine(findStringWPContent).AppendLine(end);
 
@@ -582,7 +588,6 @@ namespace CKEditorForSharePoint
                 sb.AppendLine(start).AppendLine(findStringClickCancel).AppendLine(end);
 
                 sb.AppendLine(allText.Substring(indexOf));
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -604,6 +609,7 @@ namespace CKEditorForSharePoint
             {
                 StreamReader sr = new StreamReader(defaultPath);
                 string allText = sr.ReadToEnd();
+                sr.Close();
                 string start = "// Start CKEditorForSharePoint";
                 if (allText.Contains(start))
                     return;
@@ -611,7 +617,6 @@ namespace CKEditorForSharePoint
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine(start).AppendLine(findStringText).AppendLine(end);
                 sb.AppendLine(allText.Substring(0));
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -633,6 +638,7 @@ namespace CKEditorForSharePoint
             {
                 StreamReader sr = new StreamReader(defaultPath);
                 string allText = sr.ReadToEnd();
+                sr.Close();
                 string start = "// Start CKEditorForSharePoint";
                 if (allText.Contains(start))
                     return;
@@ -644,7 +650,6 @@ namespace CKEditorForSharePoint
 
                 sb.AppendLine(start).AppendLine(configFunction).AppendLine(end);
                 sb.AppendLine(allText.Substring(last));
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -661,7 +666,7 @@ namespace CKEditorForSharePoint
             log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
             if (!Directory.Exists(defaultPathDirectory))
                 return;
-            string configScriptText3 = "\r\n<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\tthis.Page.ClientScript.RegisterStartupScript(this.Page.GetType(), \"CKEditorConfigScript\", string.Format(\"var CKTabConfig =\\\"{0}\\\";\", SPUtils.ReadConfugurationForCKEditro()), true);\r\n\t}\r\n</script>";
+            string configScriptText3 = "\r\n<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\tthis.Page.ClientScript.RegisterStartupScript(this.Page.GetType(), \"CKEditorConfigScript\", string.Format(\"var CKTabConfig =\\\"{0}\\\";\", Microsoft.SharePoint.Utilities.SPHttpUtility.EcmaScriptStringLiteralEncode(SPUtils.ReadConfugurationForCKEditro())), true);\r\n\t}\r\n</script>";
             string registerPublishing = "<%@ Register TagPrefix=\"my\" Assembly=\"CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8\" Namespace=\"CKEditorForSharePoint\" %>\r\n<%@ Register Tagprefix=\"Utilities\" Namespace=\"Microsoft.SharePoint.Utilities\" Assembly=\"Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c\" %>";
             StreamWriter swOPR;
             StreamReader srOPR;
@@ -679,10 +684,11 @@ namespace CKEditorForSharePoint
                 {
                     srOPR = new StreamReader(filePath);
                     string allText = srOPR.ReadToEnd();
+                    srOPR.Close();
                     StringBuilder sbOPR = new StringBuilder();
                     string start = "<%-- Start CKEditorForSharePoint --%>";
                     if (allText.Contains(start))
-                        return;
+                        continue;
                     string end = "<%-- End CKEditorForSharePoint --%>";
 
                     string findStartMaster = @"<HTML dir=";
@@ -693,7 +699,6 @@ namespace CKEditorForSharePoint
                     int end2IndexMaster = allText.IndexOf(findStartMaster);
                     sbOPR.Append(allText.Substring(indexMaster, end2IndexMaster - indexMaster))
                         .Append(start).AppendLine(configScriptText3).AppendLine(end).Append(allText.Substring(end2IndexMaster));
-                    srOPR.Close();
 
                     swOPR = new StreamWriter(filePath, false);
                     swOPR.WriteLine(sbOPR.ToString());
@@ -715,6 +720,7 @@ namespace CKEditorForSharePoint
             {
                 StreamReader sr = new StreamReader(filePath);
                 String allText = sr.ReadToEnd();
+                sr.Close();
 
                 int findEndIndex = allText.IndexOf(endString);
                 int findStartIndex = allText.IndexOf(startString);
@@ -724,7 +730,6 @@ namespace CKEditorForSharePoint
                     findEndIndex = allText.IndexOf(endString);
                     findStartIndex = allText.IndexOf(startString);
                 }
-                sr.Close();
 
                 StreamWriter sw = new StreamWriter(filePath, false);
                 sw.Write(allText);
