@@ -76,12 +76,12 @@ namespace CKEditorForSharePoint {
 				}
 
 				// load specific editor type
-				string editorType = richTextMode == SPRichTextMode.Compatible ? "RTE" : "enhancedRTE";
+				string editorType = richTextMode == SPRichTextMode.Compatible ? Constants.EDITOR_BASIC_NAME : Constants.EDITOR_FULL_NAME;
 
 				if (Page.AppRelativeVirtualPath.Contains("htmledit.aspx") || Page.AppRelativeVirtualPath.Contains("RTE2PUEditor.aspx"))
-					SPUtils.ReplaceRTE(Page, tbHtmlTextbox, originalEditorClientID, "enhancedRTE", 620, 1);
+					SPUtils.ReplaceRTE(Page, tbHtmlTextbox, originalEditorClientID, Constants.EDITOR_FULL_NAME, Constants.EDITOR_WIDTH_HTML_EDIT, 1);
 				else
-					SPUtils.ReplaceRTE(Page, tbHtmlTextbox, originalEditorClientID, editorType, 800, 1);
+					SPUtils.ReplaceRTE(Page, tbHtmlTextbox, originalEditorClientID, editorType, Constants.EDITOR_WIDTH_LIST, 1);
 			}
 		}
 

@@ -38,7 +38,7 @@ namespace CKEditorForSharePoint
                         catch { }
 
                         FileStream fileStreamConfig = System.IO.File.OpenRead(path + @"LAYOUTS\CKEditorForSharePoint\ConfigXml.xml");
-                        string propertyBagKeyConfig = "ckeditorsettings_site_config_" + collection.RootWeb.ID.ToString();
+                        string propertyBagKeyConfig = Constants.PROPERTY_BAG_CONFIG_SITE + collection.RootWeb.ID.ToString();
 
                         string valueConfig = SPUtils.GetPropertyBagValue(propertyBagKeyConfig, web);
                         if (String.IsNullOrEmpty(valueConfig))
@@ -94,15 +94,15 @@ namespace CKEditorForSharePoint
         {
             try
             {
-                SPUtils.DeletePropertyBagValue(web, "ckeditorsettings_site_config_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckeditorsettings_inherit_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckeditorsettings_status_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckeditorsettings_config_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckeditorsettings_site_config_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckfindersettings_site_config_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckfindersettings_config_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckeditorsettings_debugger_" + web.ID.ToString());
-                SPUtils.DeletePropertyBagValue(web, "ckeditorforsharepoint_new_version");
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_CONFIG_SITE + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_INHERIT + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_STATUS + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_CONFIG + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_CONFIG_SITE + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_DEBUGGER + web.ID.ToString());
+                SPUtils.DeletePropertyBagValue(web, Constants.PROPERTY_BAG_VERSION);
             }
             catch { }
         }

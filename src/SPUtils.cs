@@ -51,43 +51,10 @@ namespace CKEditorForSharePoint
 
             string locale = web.Locale.TwoLetterISOLanguageName;
             string linkbrowserPath = Microsoft.SharePoint.Utilities.SPUrlUtility.CombineUrl(web.Url, "/_layouts/CKEditorForSharePoint/Structure.aspx");
-            string configReplace = string.Format(@"resize_minWidth: '200',width: '{0}',language: '{1}',customConfig : '',linkbrowserPath: '{2}'",editorWidth,locale,linkbrowserPath);
-            string configReplaceBasic = string.Format(@"width: '{0}',
-resize_minWidth: '200',
-removePlugins: 'flash,format,forms,horizontalrule,image,link,liststyle,pagebreak,smiley,stylescombo,table,tabletools,templates',
-language: '{1}',
-linkbrowserPath: '{2}',
-fontSize_sizes:'1/1;2/2;3/3;4/4;5/5;6/6;7/7',
-extraPlugins:'ajax,linkbrowser',
-customConfig : '',
-fontSize_style :
-{{	
-	element		: 'font',
-	attributes	: {{ 'size' : '#(size)' }}
-}},
-font_style :
-{{
-	element		: 'font',
-	attributes	: {{ 'face' : '#(family)' }}
-}},
-colorButton_colors:
-	'000000,800000,8B4513,2F4F4F,008080,000080,4B0082,696969,' +
-	'B22222,A52A2A,DAA520,006400,40E0D0,0000CD,800080,808080,' +
-	'FF0000,FF8C00,FFD700,008000,00FFFF,0000FF,EE82EE,A9A9A9,' +
-	'FFA07A,FFA500,FFFF00,00FF00,AFEEEE,ADD8E6,DDA0DD,D3D3D3,' +
-	'FFF0F5,FAEBD7,FFFFE0,F0FFF0,F0FFFF,F0F8FF,E6E6FA,FFFFFF',
-colorButton_backStyle :
-{{
-	element		: 'font',
-	styles		: {{ 'background-color' : '#(color)' }}
-}},
-colorButton_foreStyle :
-{{
-	element		: 'font',
-	attributes		: {{ 'color' : '#(color)' }}
-}}",editorWidth,locale,linkbrowserPath);
+            string configReplace = string.Format(Constants.CONFIG_FULL,editorWidth,locale,linkbrowserPath);
+            string configReplaceBasic = string.Format(Constants.CONFIG_BASIC,editorWidth,locale,linkbrowserPath);
 
-            string configStr  = GetEditorConfig(web, "ckeditorsettings_config_", "ckeditorsettings_site_config_");
+            string configStr  = GetEditorConfig(web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);
             
             int pluginsIndex = configStr.IndexOf("<extraPlugins type=\"string\">");
             int ajaxIndex = pluginsIndex == -1 ? -1 : configStr.IndexOf("ajax", pluginsIndex);
@@ -96,7 +63,7 @@ colorButton_foreStyle :
                 configStr = configStr.Insert(configStr.IndexOf("<extraPlugins type=\"string\">") + "<extraPlugins type=\"string\">".Length, "ajax,");
                 
 
-            string configStrIU =  GetEditorConfig(web, "ckfindersettings_config_", "ckfindersettings_site_config_");
+            string configStrIU =  GetEditorConfig(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
             BuildConfigStringFromXml(configStr, ref configReplace, ref configReplaceBasic);
             string configUSERCode = GetCustomConfigStringFromXml(configStr);
 
@@ -106,7 +73,7 @@ colorButton_foreStyle :
             {
                 if ((!cs.IsClientScriptBlockRegistered("ckeditor")) && (!cs.IsClientScriptIncludeRegistered("ckeditor")))
                 {
-                    bool bDebbugerActivated=GetEditorDebbugerConfig(SPContext.Current.Web,"ckeditorsettings_debugger_");
+                    bool bDebbugerActivated=GetEditorDebbugerConfig(SPContext.Current.Web,Constants.PROPERTY_BAG_DEBUGGER);
                     if (bDebbugerActivated)
                         cs.RegisterClientScriptInclude("ckeditor", "/_layouts/ckeditor/ckeditor_source.js");
                     else
@@ -121,14 +88,14 @@ colorButton_foreStyle :
                 if (!string.IsNullOrEmpty(configStrIU))
                 {
                     if (configReplace != null && configReplace != string.Empty)
-                        configReplace = configReplace.Insert(1, string.Format(" filebrowserBrowseUrl : '{0}/ckfinder/ckfinder.html' ", webURL + "/_layouts") + ", ");
+                        configReplace = configReplace.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, webURL + "/_layouts") + ", ");
                     else
-                        configReplace = "{ "+ string.Format(" filebrowserBrowseUrl : '{0}/ckfinder/ckfinder.html' ", webURL + "/_layouts") + " }";
+                        configReplace = "{ "+ string.Format(Constants.CONFIG_REPLACE_CKFINDER, webURL + "/_layouts") + " }";
 
                     if (configReplaceBasic != null && configReplaceBasic != string.Empty)
-                        configReplaceBasic = configReplaceBasic.Insert(1, string.Format(" filebrowserBrowseUrl : '{0}/ckfinder/ckfinder.html' ", webURL + "/_layouts") + ", ");
+                        configReplaceBasic = configReplaceBasic.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, webURL + "/_layouts") + ", ");
                     else
-                        configReplaceBasic = "{ "+ string.Format(" filebrowserBrowseUrl : '{0}/ckfinder/ckfinder.html' ", webURL + "/_layouts") + " }";
+                        configReplaceBasic = "{ "+ string.Format(Constants.CONFIG_REPLACE_CKFINDER, webURL + "/_layouts") + " }";
                 }
 
                 if (SPFarm.Local.BuildVersion.Major == 14) // SP 2010
@@ -165,10 +132,10 @@ try{{
 	}}
 }}
 catch(e){{}}
-var editorHTML = ",ClientID,800);
+var editorHTML = ",ClientID,Constants.EDITOR_WIDTH_LIST);
                 
                 scriptnew += string.Format(@"
-	CKEditorConvert('{0}','{1}','{2}','{3}', CKEDITOR.tools.extend(getCustomCKEditorConfig('{1}'),{4}),{5});", webURL, editorMode, locale, ClientID, editorMode == "RTE"?configReplaceBasic : configReplace, removeRichHelp);
+	CKEditorConvert('{0}','{1}','{2}','{3}', CKEDITOR.tools.extend(getCustomCKEditorConfig('{1}'),{4}),{5});", webURL, editorMode, locale, ClientID, editorMode == Constants.EDITOR_BASIC_NAME?configReplaceBasic : configReplace, removeRichHelp);
 
                 if (SPFarm.Local.BuildVersion.Major == 14) // SP 2010
                 {
@@ -196,10 +163,10 @@ var elDC = document.getElementById('{2}' + '_displayContent');
 		elDC.style.visibility = 'hidden';
 		elDC.style.display= 'none';
 	}}
-", 800,ClientID,ctrRichHTMLID);
+", Constants.EDITOR_WIDTH_LIST,ClientID,ctrRichHTMLID);
             
                     scriptnew += string.Format(@"
-editorHTML.on('instanceReady', function (e) {{ ", webURL, editorMode, locale, ClientID, editorMode == "RTE" ?configReplaceBasic : configReplace, removeRichHelp,ctrRichHTMLID);
+editorHTML.on('instanceReady', function (e) {{ ", webURL, editorMode, locale, ClientID, editorMode == Constants.EDITOR_BASIC_NAME ?configReplaceBasic : configReplace, removeRichHelp,ctrRichHTMLID);
                
                     scriptnew += string.Format(@"
 	var elDC = document.getElementById('{2}' + '_displayContent');
@@ -264,7 +231,7 @@ editorHTML.on(""focus"",function (evt) {{ setRibbonDisplay('none'); }});
 editorHTML.on(""blur"",function (evt) {{ setRibbonDisplay('block'); onSubmitCKE(); }});
 
 resizeWindow();
-", 800, ClientID, ctrRichHTMLID);
+", Constants.EDITOR_WIDTH_LIST, ClientID, ctrRichHTMLID);
                 }
 
             cs.RegisterStartupScript(page.GetType(), "ckeditorconvert" + ClientID.GetHashCode().ToString("X"), scriptnew, true);
@@ -413,10 +380,10 @@ resizeWindow();
                                     bActivated = (EditorActivatedOnWeb(web) == false ? 0 : 1);
                                     locale = web.Locale.TwoLetterISOLanguageName;
                                     linkbrowserPath = Microsoft.SharePoint.Utilities.SPUrlUtility.CombineUrl(web.Url, "/_layouts/CKEditorForSharePoint/Structure.aspx");
-                                    configReplace = string.Format(@"resize_minWidth: '400',language: '{0}',customConfig : '',linkbrowserPath: '{1}'", locale, linkbrowserPath);
+                                    configReplace = string.Format(Constants.CONFIG_FULL_CONTENT, locale, linkbrowserPath);
                                 
-                                    configStr = GetEditorConfig(web, "ckeditorsettings_config_", "ckeditorsettings_site_config_");
-                                    configStrIU = GetEditorConfig(web, "ckfindersettings_config_", "ckfindersettings_site_config_");
+                                    configStr = GetEditorConfig(web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);
+                                    configStrIU = GetEditorConfig(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
                                     string webURL = web.ServerRelativeUrl;
                                     if (webURL.EndsWith("/"))
                                         webURL = webURL.Substring(0, webURL.Length - 1);
@@ -424,9 +391,9 @@ resizeWindow();
 
                                     if (!string.IsNullOrEmpty(configStrIU))
                                         if (configReplace != null && configReplace != string.Empty)
-                                            configReplace = configReplace.Insert(1, string.Format(" filebrowserBrowseUrl : '{0}/ckfinder/ckfinder.html' ", webURL + "/_layouts") + ", ");
+                                            configReplace = configReplace.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, webURL + "/_layouts") + ", ");
                                         else
-                                            configReplace = "{ " + string.Format(" filebrowserBrowseUrl : '{0}/ckfinder/ckfinder.html' ", webURL + "/_layouts") + " }";
+                                            configReplace = "{ " + string.Format(Constants.CONFIG_REPLACE_CKFINDER, webURL + "/_layouts") + " }";
                                     configUSERCode  = GetCustomConfigStringFromXml(configStr);
 
                                     configReplace = (!string.IsNullOrEmpty(configReplace)) ? configReplace.Replace("\r", "").Replace("\n", "") : configReplace;
@@ -483,7 +450,7 @@ resizeWindow();
 
         public static string GetEditorConfig(SPWeb web, string propertyName, string sitePropertyName)
         {
-            string key = "ckeditorsettings_inherit_" + web.ID.ToString();
+            string key = Constants.PROPERTY_BAG_INHERIT + web.ID.ToString();
             bool inherit = true;
             string value = GetPropertyBagValue(key, web);
             if (!string.IsNullOrEmpty(value))
@@ -511,7 +478,7 @@ resizeWindow();
 
         internal static bool GetEditorDebbugerConfig(SPWeb web,string sitePropertyName )
         {
-            string key = "ckeditorsettings_inherit_" + web.ID.ToString();
+            string key = Constants.PROPERTY_BAG_INHERIT + web.ID.ToString();
             bool inherit = true;
             string value = GetPropertyBagValue(key, web);
             if (!string.IsNullOrEmpty(value))
@@ -547,7 +514,7 @@ resizeWindow();
                 return false;
             else
             {
-                string key = "ckeditorsettings_status_" + web.ID.ToString();
+                string key = Constants.PROPERTY_BAG_STATUS + web.ID.ToString();
                 string value = GetPropertyBagValue(key, web);
                 if (!string.IsNullOrEmpty(value))
                     result = Convert.ToBoolean(value);
@@ -598,7 +565,7 @@ resizeWindow();
         internal static bool InheritingEnabled(SPWeb web)
         {
             bool result = true;
-            string key = "ckeditorsettings_inherit_" + web.ID.ToString();
+            string key = Constants.PROPERTY_BAG_INHERIT + web.ID.ToString();
             string value = GetPropertyBagValue(key, web);
             if (!string.IsNullOrEmpty(value))
             {
@@ -834,7 +801,7 @@ resizeWindow();
                 {
                     try
                     {
-                        string stringVersion = SPUtils.GetPropertyBagValue("ckeditorforsharepoint_new_version", web);
+                        string stringVersion = SPUtils.GetPropertyBagValue(Constants.PROPERTY_BAG_VERSION, web);
                         if (!String.IsNullOrEmpty(stringVersion))
                         {
                             XmlDocument doc = new XmlDocument();
@@ -865,9 +832,9 @@ resizeWindow();
                 try
                 {
                     if (SPFarm.Local.BuildVersion.Major == 12)
-                        xmlStream = wc.OpenRead("http://ckeditor.com/ckeditor_sharepoint_2007.xml");
+                        xmlStream = wc.OpenRead(Constants.VERSION_URL_SP2007);
                     else if (SPFarm.Local.BuildVersion.Major == 14)
-                        xmlStream = wc.OpenRead("http://ckeditor.com/ckeditor_sharepoint_2010.xml");
+                        xmlStream = wc.OpenRead(Constants.VERSION_URL_SP2010);
                 }
                 catch 
                 {
@@ -909,7 +876,7 @@ resizeWindow();
                         web.AllowUnsafeUpdates = true;
                         LastRelease.Timestamp = DateTime.Now;
                         XmlNode node = SPUtils.GetVersionReleaseNode(LastRelease);
-                        SPUtils.SetPropertyBagValue(web, "ckeditorforsharepoint_new_version", node.OuterXml);
+                        SPUtils.SetPropertyBagValue(web, Constants.PROPERTY_BAG_VERSION, node.OuterXml);
                     }
                 }
             }

@@ -384,15 +384,15 @@ namespace CKEditorForSharePoint
                 // prefixes so GetEditorConfig can fall back to the site collection value.
                 if (settingsScope == SettingsScope.Site)
                 {
-                    editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckeditorsettings_site_config_");
-                    finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckfindersettings_site_config_");
-                    this.cbDebugger.Checked = SPUtils.GetEditorDebbugerConfig(SPContext.Current.Site.RootWeb, "ckeditorsettings_debugger_");
+                    editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CONFIG_SITE);
+                    finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
+                    this.cbDebugger.Checked = SPUtils.GetEditorDebbugerConfig(SPContext.Current.Site.RootWeb, Constants.PROPERTY_BAG_DEBUGGER);
                 }
                 else
                 {
-                    editorConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, "ckeditorsettings_config_", "ckeditorsettings_site_config_");
-                    finderConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, "ckfindersettings_config_", "ckfindersettings_site_config_");
-                    this.cbDebugger.Checked = SPUtils.GetEditorDebbugerConfig(SPContext.Current.Web, "ckeditorsettings_debugger_");
+                    editorConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);
+                    finderConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
+                    this.cbDebugger.Checked = SPUtils.GetEditorDebbugerConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_DEBUGGER);
                 }
 
                 // Daten des Editors einsetzen
@@ -782,9 +782,9 @@ namespace CKEditorForSharePoint
             string editorConfigString = "";
 
             if (settingsScope == SettingsScope.Site)
-                editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckeditorsettings_site_config_");
+                editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CONFIG_SITE);
             else
-                editorConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, "ckeditorsettings_config_", "ckeditorsettings_site_config_");
+                editorConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);
 
             if (!string.IsNullOrEmpty(editorConfigString))
             {
@@ -1400,8 +1400,8 @@ namespace CKEditorForSharePoint
             if ((this.radEnableFunctionYes.Checked == true) && (this.radInheritYes.Checked == true))
             {
                 // Lade EditorConfig & FinderConfig der SiteCollection und setzen
-                string editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckeditorsettings_site_config_");
-                string finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckfindersettings_site_config_");
+                string editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CONFIG_SITE);
+                string finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
                 this.GetEditorConfig(editorConfigString);
                 this.GetFinderConfig(finderConfigString);
             }
@@ -1575,8 +1575,8 @@ namespace CKEditorForSharePoint
         public void btnLoadSettings_OnClick(object sender, EventArgs e)
         {
             // Standardeinstellungen vom Site-Collection Administrator laden
-            string editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckeditorsettings_site_config_");
-            string finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, "ckfindersettings_site_config_");
+            string editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CONFIG_SITE);
+            string finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
             this.GetEditorConfig(editorConfigString);
             this.GetFinderConfig(finderConfigString);
         }
@@ -1640,7 +1640,7 @@ namespace CKEditorForSharePoint
                 if (oldeditorConfigEnabled == false && editorConfigEnabled == true)
                 {
                     // ckeditorsettings_status_[weburl] = true/false
-                    propertyBagKey = "ckeditorsettings_status_" + SPContext.Current.Web.ID.ToString();
+                    propertyBagKey = Constants.PROPERTY_BAG_STATUS + SPContext.Current.Web.ID.ToString();
                     SPUtils.SetPropertyBagValue(SPContext.Current.Web, propertyBagKey, editorConfigEnabled.ToString());
                 }
                 // Editor war aktiv, ist aber nun nicht mehr aktiviert
@@ -1649,17 +1649,17 @@ namespace CKEditorForSharePoint
                     try
                     {
                         // ckeditorsettings_status_[weburl] = true/false
-                        propertyBagKey = "ckeditorsettings_status_" + SPContext.Current.Web.ID.ToString();
+                        propertyBagKey = Constants.PROPERTY_BAG_STATUS + SPContext.Current.Web.ID.ToString();
                         SPUtils.SetPropertyBagValue(SPContext.Current.Web, propertyBagKey, editorConfigEnabled.ToString());
 
                         // Spezifische Einstellungen löschen
-                        propertyBagKey = "ckeditorsettings_inherit_" + this.currentID;
+                        propertyBagKey = Constants.PROPERTY_BAG_INHERIT + this.currentID;
                         SPUtils.DeletePropertyBagValue(SPContext.Current.Web, propertyBagKey);
 
-                        propertyBagKey = "ckeditorsettings_config_" + this.currentID;
+                        propertyBagKey = Constants.PROPERTY_BAG_CONFIG + this.currentID;
                         SPUtils.DeletePropertyBagValue(SPContext.Current.Web, propertyBagKey);
 
-                        propertyBagKey = "ckfindersettings_config_" + this.currentID;
+                        propertyBagKey = Constants.PROPERTY_BAG_CKFINDER_CONFIG + this.currentID;
                         SPUtils.DeletePropertyBagValue(SPContext.Current.Web, propertyBagKey);
                     }
                     catch
@@ -1676,11 +1676,11 @@ namespace CKEditorForSharePoint
                 if (settingsScope == SettingsScope.Site)
                 {
                     // ckeditorsettings_site_config_[id]
-                    propertyBagKey = "ckeditorsettings_site_config_" + SPContext.Current.Site.RootWeb.ID.ToString();
+                    propertyBagKey = Constants.PROPERTY_BAG_CONFIG_SITE + SPContext.Current.Site.RootWeb.ID.ToString();
                     SPUtils.SetPropertyBagValue(SPContext.Current.Site.RootWeb, propertyBagKey, CreateEditorConfigXml());
 
                     // ckfindersettings_site_config_[id]
-                    propertyBagKey = "ckfindersettings_site_config_" + SPContext.Current.Site.RootWeb.ID.ToString();
+                    propertyBagKey = Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE + SPContext.Current.Site.RootWeb.ID.ToString();
                     // A finder configuration is stored only when the finder is on. Removing the
                     // key is how "off" is stored, because GetFinderConfig treats any value as
                     // enabled.
@@ -1690,27 +1690,27 @@ namespace CKEditorForSharePoint
                         SPUtils.DeletePropertyBagValue(SPContext.Current.Site.RootWeb, propertyBagKey);
 
                     // ckeditorsettings_debugger_[id]
-                    SPUtils.SetPropertyBagValue(SPContext.Current.Site.RootWeb, "ckeditorsettings_debugger_" + SPContext.Current.Site.RootWeb.ID.ToString(), this.cbDebugger.Checked.ToString());
+                    SPUtils.SetPropertyBagValue(SPContext.Current.Site.RootWeb, Constants.PROPERTY_BAG_DEBUGGER + SPContext.Current.Site.RootWeb.ID.ToString(), this.cbDebugger.Checked.ToString());
                 }
                 else
                 {
                     // ckeditorsettings_inherit_[weburl] = true/false
-                    propertyBagKey = "ckeditorsettings_inherit_" + this.currentID;
+                    propertyBagKey = Constants.PROPERTY_BAG_INHERIT + this.currentID;
                     SPUtils.SetPropertyBagValue(SPContext.Current.Web, propertyBagKey, radInheritYes.Checked.ToString());
 
                     // ckeditorsettings_config_[weburl]
-                    propertyBagKey = "ckeditorsettings_config_" + this.currentID;
+                    propertyBagKey = Constants.PROPERTY_BAG_CONFIG + this.currentID;
                     SPUtils.SetPropertyBagValue(SPContext.Current.Web, propertyBagKey, CreateEditorConfigXml());
 
                     // ckfindersettings_config_[weburl]
-                    propertyBagKey = "ckfindersettings_config_" + this.currentID;
+                    propertyBagKey = Constants.PROPERTY_BAG_CKFINDER_CONFIG + this.currentID;
                     if (this.radEnableCKFinderYes.Checked == true)
                         SPUtils.SetPropertyBagValue(SPContext.Current.Web, propertyBagKey, CreateFinderConfigXml());
                     else
                         SPUtils.DeletePropertyBagValue(SPContext.Current.Web, propertyBagKey);
 
                     // ckeditorsettings_debugger_[id]
-                    SPUtils.SetPropertyBagValue(SPContext.Current.Web, "ckeditorsettings_debugger_" + this.currentID, this.cbDebugger.Checked.ToString());
+                    SPUtils.SetPropertyBagValue(SPContext.Current.Web, Constants.PROPERTY_BAG_DEBUGGER + this.currentID, this.cbDebugger.Checked.ToString());
                 }
             }
 
