@@ -31,7 +31,7 @@ namespace CKEditorForSharePoint
                             catch { }
                             if (list == null)
                             {
-                                Guid newID = web.Lists.Add("CKEditorFiles", SPUtils.GetResource(web, "CKEditorFilesDescription"), (SPListTemplateType)(101));
+                                Guid newID = web.Lists.Add("CKEditorFiles", SPUtils.GetResource(web, "CKEditorFilesDescription"), SPListTemplateType.DocumentLibrary);
                                 list = web.Lists[newID];
                             }
                         }
@@ -177,8 +177,6 @@ namespace CKEditorForSharePoint
 
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
         {
-            SPSecurity.CodeToRunElevated codeToRun = null;
-
             //change back to old page layout and master pages
             restoreOldFile(@"LAYOUTS\htmledit", ".aspx");
             restoreOldFile(@"LAYOUTS\RTE2PUEditor", ".aspx");
@@ -189,71 +187,52 @@ namespace CKEditorForSharePoint
             //clear propertybag and others
             try
             {
-                if (codeToRun == null)
+                SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
-                    codeToRun = delegate()
+                    //clear all propertyBag
+                    foreach (SPWebApplication current in SPWebService.AdministrationService.WebApplications)
                     {
-                        //clear all propertyBag
-                        SPWebApplication current;
-                        SPSite allSite;
-                        SPWeb allWebs;
-                        using (IEnumerator<SPWebApplication> webApplications = SPWebService.AdministrationService.WebApplications.GetEnumerator())
+                        // get the list of site collections
+                        foreach (SPSite siteCollection in current.Sites)
                         {
-                            while (webApplications.MoveNext())
+                            removeSettings(siteCollection.RootWeb);
+                            // looping in each web
+                            foreach (SPWeb web in siteCollection.AllWebs)
                             {
-                                current = webApplications.Current;
-                                // get the list of site collections
-                                foreach (SPSite siteCollection in current.Sites)
-                                {
-                                    allSite = siteCollection;
-                                    removeSettings(allSite.RootWeb);
-                                    // looping in each web
-                                    foreach (SPWeb web in allSite.AllWebs)
-                                    {
-                                        allWebs = web;
-                                        removeSettings(allWebs);
-                                        web.Dispose();
-                                    }
-                                    allSite.Dispose();
-                                }
+                                removeSettings(web);
+                                web.Dispose();
                             }
+                            siteCollection.Dispose();
                         }
-                        //for centraladmin
-                        using (IEnumerator<SPWebApplication> webApplications = ((SPPersistedObjectCollection<SPWebApplication>)(SPWebService.ContentService.WebApplications)).GetEnumerator())
+                    }
+                    //for centraladmin
+                    foreach (SPWebApplication current in SPWebService.ContentService.WebApplications)
+                    {
+                        // get the list of site collections
+                        foreach (SPSite siteCollection in current.Sites)
                         {
-                            while (webApplications.MoveNext())
+                            removeSettings(siteCollection.RootWeb);
+                            // looping in each web
+                            foreach (SPWeb web in siteCollection.AllWebs)
                             {
-                                current = webApplications.Current;
-                                // get the list of site collections
-                                foreach (SPSite siteCollection in current.Sites)
-                                {
-                                    allSite = siteCollection;
-                                    removeSettings(allSite.RootWeb);
-                                    // looping in each web
-                                    foreach (SPWeb web in allSite.AllWebs)
-                                    {
-                                        allWebs = web;
-                                        removeSettings(allWebs);
-                                        web.Dispose();
-                                    }
-                                    allSite.Dispose();
-                                }
+                                removeSettings(web);
+                                web.Dispose();
                             }
+                            siteCollection.Dispose();
                         }
+                    }
 
-                        //clear logging files
-                        try
-                        {
-                            log4net.LogManager.Shutdown();
-                            if (File.Exists(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\12\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2007.xml"))
-                                File.Delete(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\12\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2007.xml");
-                            if (File.Exists(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\14\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2010.xml"))
-                                File.Delete(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\14\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2010.xml");
-                        }
-                        catch { }
-                    };
-                    SPSecurity.RunWithElevatedPrivileges(codeToRun);
-                }
+                    //clear logging files
+                    try
+                    {
+                        log4net.LogManager.Shutdown();
+                        if (File.Exists(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\12\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2007.xml"))
+                            File.Delete(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\12\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2007.xml");
+                        if (File.Exists(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\14\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2010.xml"))
+                            File.Delete(@"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\14\TEMPLATE\LAYOUTS\CKEditorForSharePoint\configLog2010.xml");
+                    }
+                    catch { }
+                });
             }
             catch { }
         }
@@ -285,7 +264,7 @@ namespace CKEditorForSharePoint
             string createOpened = string.Empty;
             string createOpenedGood = "var isEnableCKEditor = 0;\r\n\tif(typeof CKTabConfig!='undefined'){\r\n\t\tvar configObj = convertConfig(null, CKTabConfig, null);\r\n\t\tif(configObj != null)\r\n\t\t\tisEnableCKEditor = 1;\r\n\t}";
             string createClosed = "if(navigator.appName=='Microsoft Internet Explorer')";
-            string createClosedG = "if (isEnableCKEditor == 0)\r\n\treturn;\r\nvar elCilent = document.getElementById(clientId);\r\nvar el = elCilent;\r\nif(navigator.appName=='Microsoft Internet Explorer')\r\n\tel = elCilent.childNodes[5].childNodes[1];\r\nelse\r\n\tel = document.getElementById(elCilent.id+'_displayContent');\r\nvar editor;\r\nif ((el.id in CKEDITOR.instances) == false)\r\n\t\teditor = CKEDITOR.replace(el, configObj);\r\nelse\r\n\teditor = CKEDITOR.instances[el.id];\r\neditor.on('instanceCreated', function (e) {editor.resize(600, 400); editor.updateElement();});\r\neditor.focus();\r\neditor.updateElement();\r\nvar elDiv = document.getElementById('ctl00_PlaceHolderMain_Content__ControlWrapper_RichHtmlField');\r\nif(elDiv != null && elDiv.parentNode != null)\r\n\telDiv.parentNode.style.width = '100%';\r\neditor.focus();";
+            string createClosedGood = "if (isEnableCKEditor == 0)\r\n\treturn;\r\nvar elCilent = document.getElementById(clientId);\r\nvar el = elCilent;\r\nif(navigator.appName=='Microsoft Internet Explorer')\r\n\tel = elCilent.childNodes[5].childNodes[1];\r\nelse\r\n\tel = document.getElementById(elCilent.id+'_displayContent');\r\nvar editor;\r\nif ((el.id in CKEDITOR.instances) == false)\r\n\t\teditor = CKEDITOR.replace(el, configObj);\r\nelse\r\n\teditor = CKEDITOR.instances[el.id];\r\neditor.on('instanceCreated', function (e) {editor.resize(600, 400); editor.updateElement();});\r\neditor.focus();\r\neditor.updateElement();\r\nvar elDiv = document.getElementById('ctl00_PlaceHolderMain_Content__ControlWrapper_RichHtmlField');\r\nif(elDiv != null && elDiv.parentNode != null)\r\n\telDiv.parentNode.style.width = '100%';\r\neditor.focus();";
             string createclosed3 = "if(isEnableCKEditor == 1 && navigator.appName == 'Netscape'){\r\n\targs.popupMode='False';\r\n\targs.displayPanel.style.display='inline';\r\n\targs.emptyPanel.style.display='none';\r\n}";
             string createclosed4 = "var elCilent = document.getElementById(displayPanel.id.replace('_DisplayHtmlPanel', ''));\r\n\tvar elID;\r\n\tif(navigator.appName=='Microsoft Internet Explorer')\r\n\t\telID = elCilent.childNodes[5].childNodes[1].id;\r\n\telse\r\n\t\telID = elCilent.id+'_displayContent'; \r\n\tvar editor = CKEDITOR.instances[elID];\r\n\tif (editor != null) {\r\n\t\t\tnewHtmlViewMode = editor.getData();\r\n\t\t\tnewHtmlStorageMode = editor.getData();\r\n\t\t}";
             string createclosed5 = "if(navigator.appName == 'Netscape'){\r\n\t\tvar clientId = strBaseElementID.replace('_DisplayContent', '').replace('_displayContent', '');\r\n\t\tvar displayPanel=document.getElementById(clientId+'_DisplayHtmlPanel');\r\n\t\tvar emptyPanel=document.getElementById(clientId+'_EmptyHtmlPanel');\r\n\t\tvar hiddenInputField=document.getElementById(clientId.replace(/_/g, '$'));\r\n\t\tvar hiddenFieldInDisplayFormat=document.getElementById(clientId+'_hiddenDisplay');\r\n\t\tvar displayContentElement=document.getElementById(clientId+'_displayContent');\r\n\t\tvar statusBar=document.getElementById(clientId+'_StatusBar');\r\n\t\tvar newHtmlArray=new Array();\r\n\t\tnewHtmlArray[0]='';\r\n\t\tnewHtmlArray[1]='';\r\n\t\tRTE2_SaveHtml(displayPanel, emptyPanel, hiddenInputField, hiddenFieldInDisplayFormat, displayContentElement, statusBar, newHtmlArray, fromInlineMode);\r\n\t}";
@@ -336,7 +315,7 @@ namespace CKEditorForSharePoint
                 sbConfig.AppendLine(allText.Substring(indexOf, last - indexOf));
                 sbConfig.AppendLine(start).AppendLine(createClosed).AppendLine(end);
                 sbConfig.AppendLine(allText.Substring(last, find.Length));
-                sbConfig.AppendLine(start).AppendLine(createClosedG).AppendLine(end);
+                sbConfig.AppendLine(start).AppendLine(createClosedGood).AppendLine(end);
                 last += find.Length;
                 find = "var newHtmlStorageMode=newHtmlArray[1];";
                 indexOf = allText.IndexOf(find);
@@ -408,10 +387,10 @@ namespace CKEditorForSharePoint
             string registerAdd = @"<%@ Register TagPrefix=""my"" Assembly=""CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8"" Namespace=""CKEditorForSharePoint"" %>";
             try
             {
-                StreamReader srOPR = new StreamReader(defaultPath);
-                string allText = srOPR.ReadToEnd();
-                srOPR.Close();
-                StringBuilder sbOPR = new StringBuilder();
+                StreamReader sr = new StreamReader(defaultPath);
+                string allText = sr.ReadToEnd();
+                sr.Close();
+                StringBuilder sb = new StringBuilder();
                 string start = "<%-- Start CKEditorForSharePoint --%>";
                 if (allText.Contains(start))
                     return;
@@ -419,17 +398,17 @@ namespace CKEditorForSharePoint
 
                 string findStartMaster = @"<HTML dir=";
                 int indexMaster = allText.IndexOf(findStartMaster);
-                sbOPR.Append(allText.Substring(0, indexMaster));
-                sbOPR.AppendLine(start).AppendLine(registerAdd).AppendLine(end);
+                sb.Append(allText.Substring(0, indexMaster));
+                sb.AppendLine(start).AppendLine(registerAdd).AppendLine(end);
                 findStartMaster = @"<WebPartPages:SPWebPartManager";
-                int end2IndexMaster = allText.IndexOf(findStartMaster);
-                sbOPR.AppendLine(allText.Substring(indexMaster, end2IndexMaster - indexMaster));
-                sbOPR.AppendLine(start).AppendLine(runatFunctionAdd).AppendLine(end);
-                sbOPR.AppendLine(allText.Substring(end2IndexMaster));
+                int indexWebPartManager = allText.IndexOf(findStartMaster);
+                sb.AppendLine(allText.Substring(indexMaster, indexWebPartManager - indexMaster));
+                sb.AppendLine(start).AppendLine(runatFunctionAdd).AppendLine(end);
+                sb.AppendLine(allText.Substring(indexWebPartManager));
 
-                StreamWriter swOPR = new StreamWriter(defaultPath, false);
-                swOPR.WriteLine(sbOPR.ToString());
-                swOPR.Close();
+                StreamWriter sw = new StreamWriter(defaultPath, false);
+                sw.WriteLine(sb.ToString());
+                sw.Close();
             }
             catch (Exception ex)
             {
@@ -442,9 +421,9 @@ namespace CKEditorForSharePoint
             log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
             if (!File.Exists(defaultPath))
                 return;
-            string configScriptText5 = "<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\t\tSPSite spSite = SPContext.Current.Site;\r\n\t\t\tstring spSiteURL = spSite.Url;\r\n\t\t\tstring tabConf = spSiteURL;\r\n\t\t\tif (SPContext.Current.SiteFeatures[Constants.CKEDITOR_FEATURE_ID] != null)\r\n\t\t\t\ttabConf = \"1|\" + tabConf + \"|\" + tabConf;\r\n\t\t\telse\r\n\t\t\t\ttabConf = \"0|\" + tabConf + \"|\" + tabConf;\r\n\t\t\ttry\r\n\t\t\t{\r\n\t\t\t\tint isActiveOnWeb = 0;\r\n\t\t\t\tstring languageCode = string.Empty\r\n\t\t\t\t\t, linkbrowserPath = string.Empty\r\n\t\t\t\t\t, configStr = string.Empty\r\n\t\t\t\t\t, configStrBasic = string.Empty\r\n\t\t\t\t\t, userConfigStr = string.Empty\r\n\t\t\t\t\t, finderConfigStr = string.Empty\r\n\t\t\t\t\t, customConfig = string.Empty;\r\n\t\t\t\tforeach (SPWeb web in spSite.AllWebs)\r\n\t\t\t\t{\r\n\t\t\t\t\tisActiveOnWeb = SPUtils.EditorActivatedOnWeb(web) ? 1 : 0;\r\n\t\t\t\t\tlanguageCode = web.Locale.TwoLetterISOLanguageName;\r\n\t\t\t\t\tlinkbrowserPath = SPUrlUtility.CombineUrl(web.Url, \"/_layouts/CKEditorForSharePoint/Structure.aspx\");\r\n\t\t\t\t\tconfigStr = string.Format(Constants.CONFIG_FULL_CONTENT, languageCode, linkbrowserPath);\r\n\t\t\t\t\tuserConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);\r\n\t\t\t\t\tfinderConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);\r\n\t\t\t\t\tstring serverRelativeUrl = web.ServerRelativeUrl;\r\n\t\t\t\t\tif (serverRelativeUrl.EndsWith(\"/\"))\r\n\t\t\t\t\t\tserverRelativeUrl = serverRelativeUrl.Substring(0, serverRelativeUrl.Length - 1);\r\n\t\t\t\t\tSPUtils.BuildConfigStringFromXml(userConfigStr, ref configStr, ref configStrBasic);\r\n\t\t\t\t\tif (!String.IsNullOrEmpty(finderConfigStr))\r\n\t\t\t\t\t\tif (configStr != null && configStr != string.Empty)\r\n\t\t\t\t\t\t\tconfigStr = configStr.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \", \");\r\n\t\t\t\t\t\telse\r\n\t\t\t\t\t\t\tconfigStr = \"{ \" + string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \" }\";\r\n\t\t\t\t\tcustomConfig = SPUtils.GetCustomConfigStringFromXml(userConfigStr);\r\n\t\t\t\t\tconfigStr = !string.IsNullOrEmpty(configStr) ? configStr.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStr;\r\n\t\t\t\t\tconfigStrBasic = !string.IsNullOrEmpty(configStrBasic) ? configStrBasic.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStrBasic;\r\n\t\t\t\t\tcustomConfig = !string.IsNullOrEmpty(customConfig) ? customConfig.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : customConfig;\r\n\t\t\t\t\ttabConf += \"!\" + isActiveOnWeb.ToString() + \"|\" + spSiteURL + \"/\" + web.Title + \"|\" + web.Url +\"|\" + configStr + \"|\" + customConfig;\r\n\t\t\t\t\tweb.Dispose();\r\n\t\t\t\t}\r\n\t\t\t}\r\n\t\t\tcatch { }\r\n\t\t\tstring script = string.Format(\"var CKTabConfig =\\\"{0}\\\";\", SPHttpUtility.EcmaScriptStringLiteralEncode(tabConf));\r\n\t\t\tthis.Page.ClientScript.RegisterClientScriptBlock(this.Page.GetType(), \"CKEditorConfigScript\", script, true);\r\n\t}\r\n  </script>";
-            string registerEdit5 = @"<%@ Register TagPrefix=""my"" Assembly=""CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8"" Namespace=""CKEditorForSharePoint"" %> <%@ Register Tagprefix=""SharePoint"" Namespace=""Microsoft.SharePoint.WebControls"" Assembly=""Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c"" %> <%@ Register Tagprefix=""Utilities"" Namespace=""Microsoft.SharePoint.Utilities"" Assembly=""Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c"" %> <%@ Import Namespace=""Microsoft.SharePoint"" %>";
-            string includeEdit5 = @"<SPSWC:ExternalHtmlResourceElement runat=""server"" HtmlElement=""Script"" FileContext=""SharedScript"" FileName=""../ckeditor/ckeditor.js"" />";
+            string configScriptText = "<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\t\tSPSite spSite = SPContext.Current.Site;\r\n\t\t\tstring spSiteURL = spSite.Url;\r\n\t\t\tstring tabConf = spSiteURL;\r\n\t\t\tif (SPContext.Current.SiteFeatures[Constants.CKEDITOR_FEATURE_ID] != null)\r\n\t\t\t\ttabConf = \"1|\" + tabConf + \"|\" + tabConf;\r\n\t\t\telse\r\n\t\t\t\ttabConf = \"0|\" + tabConf + \"|\" + tabConf;\r\n\t\t\ttry\r\n\t\t\t{\r\n\t\t\t\tint isActiveOnWeb = 0;\r\n\t\t\t\tstring languageCode = string.Empty\r\n\t\t\t\t\t, linkbrowserPath = string.Empty\r\n\t\t\t\t\t, configStr = string.Empty\r\n\t\t\t\t\t, configStrBasic = string.Empty\r\n\t\t\t\t\t, userConfigStr = string.Empty\r\n\t\t\t\t\t, finderConfigStr = string.Empty\r\n\t\t\t\t\t, customConfig = string.Empty;\r\n\t\t\t\tforeach (SPWeb web in spSite.AllWebs)\r\n\t\t\t\t{\r\n\t\t\t\t\tisActiveOnWeb = SPUtils.EditorActivatedOnWeb(web) ? 1 : 0;\r\n\t\t\t\t\tlanguageCode = web.Locale.TwoLetterISOLanguageName;\r\n\t\t\t\t\tlinkbrowserPath = SPUrlUtility.CombineUrl(web.Url, \"/_layouts/CKEditorForSharePoint/Structure.aspx\");\r\n\t\t\t\t\tconfigStr = string.Format(Constants.CONFIG_FULL_CONTENT, languageCode, linkbrowserPath);\r\n\t\t\t\t\tuserConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);\r\n\t\t\t\t\tfinderConfigStr = SPUtils.GetEditorConfig(web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);\r\n\t\t\t\t\tstring serverRelativeUrl = web.ServerRelativeUrl;\r\n\t\t\t\t\tif (serverRelativeUrl.EndsWith(\"/\"))\r\n\t\t\t\t\t\tserverRelativeUrl = serverRelativeUrl.Substring(0, serverRelativeUrl.Length - 1);\r\n\t\t\t\t\tSPUtils.BuildConfigStringFromXml(userConfigStr, ref configStr, ref configStrBasic);\r\n\t\t\t\t\tif (!String.IsNullOrEmpty(finderConfigStr))\r\n\t\t\t\t\t\tif (configStr != null && configStr != string.Empty)\r\n\t\t\t\t\t\t\tconfigStr = configStr.Insert(1, string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \", \");\r\n\t\t\t\t\t\telse\r\n\t\t\t\t\t\t\tconfigStr = \"{ \" + string.Format(Constants.CONFIG_REPLACE_CKFINDER, serverRelativeUrl + \"/_layouts\") + \" }\";\r\n\t\t\t\t\tcustomConfig = SPUtils.GetCustomConfigStringFromXml(userConfigStr);\r\n\t\t\t\t\tconfigStr = !string.IsNullOrEmpty(configStr) ? configStr.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStr;\r\n\t\t\t\t\tconfigStrBasic = !string.IsNullOrEmpty(configStrBasic) ? configStrBasic.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : configStrBasic;\r\n\t\t\t\t\tcustomConfig = !string.IsNullOrEmpty(customConfig) ? customConfig.Replace(\"\\r\", \"\").Replace(\"\\n\", \"\") : customConfig;\r\n\t\t\t\t\ttabConf += \"!\" + isActiveOnWeb.ToString() + \"|\" + spSiteURL + \"/\" + web.Title + \"|\" + web.Url +\"|\" + configStr + \"|\" + customConfig;\r\n\t\t\t\t\tweb.Dispose();\r\n\t\t\t\t}\r\n\t\t\t}\r\n\t\t\tcatch { }\r\n\t\t\tstring script = string.Format(\"var CKTabConfig =\\\"{0}\\\";\", SPHttpUtility.EcmaScriptStringLiteralEncode(tabConf));\r\n\t\t\tthis.Page.ClientScript.RegisterClientScriptBlock(this.Page.GetType(), \"CKEditorConfigScript\", script, true);\r\n\t}\r\n  </script>";
+            string registerEdit = @"<%@ Register TagPrefix=""my"" Assembly=""CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8"" Namespace=""CKEditorForSharePoint"" %> <%@ Register Tagprefix=""SharePoint"" Namespace=""Microsoft.SharePoint.WebControls"" Assembly=""Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c"" %> <%@ Register Tagprefix=""Utilities"" Namespace=""Microsoft.SharePoint.Utilities"" Assembly=""Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c"" %> <%@ Import Namespace=""Microsoft.SharePoint"" %>";
+            string includeEdit = @"<SPSWC:ExternalHtmlResourceElement runat=""server"" HtmlElement=""Script"" FileContext=""SharedScript"" FileName=""../ckeditor/ckeditor.js"" />";
             try
             {
                 StreamReader sr = new StreamReader(defaultPath);
@@ -459,11 +438,11 @@ namespace CKEditorForSharePoint
                 string findStart = @"<asp:Content contentplaceholderid=""PlaceHolderPageTitle"" runat=""server"">";
                 int indexOf = allText.IndexOf(findStart);
                 sb.Append(allText.Substring(0, indexOf));
-                sb.AppendLine(start).AppendLine(registerEdit5).AppendLine(configScriptText5).AppendLine(end);
+                sb.AppendLine(start).AppendLine(registerEdit).AppendLine(configScriptText).AppendLine(end);
                 findStart = "<SPSWC:ExternalHtmlResourceElement";
                 int index2 = allText.IndexOf(findStart);
                 sb.AppendLine(allText.Substring(indexOf, index2 - indexOf));
-                sb.AppendLine(start).AppendLine(includeEdit5).AppendLine(end);
+                sb.AppendLine(start).AppendLine(includeEdit).AppendLine(end);
                 sb.AppendLine(allText.Substring(index2));
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
@@ -616,7 +595,7 @@ namespace CKEditorForSharePoint
                 string end = "// End CKEditorForSharePoint";
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine(start).AppendLine(findStringText).AppendLine(end);
-                sb.AppendLine(allText.Substring(0));
+                sb.AppendLine(allText);
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -646,10 +625,8 @@ namespace CKEditorForSharePoint
 
                 StringBuilder sb = new StringBuilder();
 
-                int last = 0;
-
                 sb.AppendLine(start).AppendLine(configFunction).AppendLine(end);
-                sb.AppendLine(allText.Substring(last));
+                sb.AppendLine(allText);
 
                 StreamWriter sw = new StreamWriter(defaultPath, false);
                 sw.WriteLine(sb.ToString());
@@ -666,10 +643,8 @@ namespace CKEditorForSharePoint
             log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
             if (!Directory.Exists(defaultPathDirectory))
                 return;
-            string configScriptText3 = "\r\n<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\tthis.Page.ClientScript.RegisterStartupScript(this.Page.GetType(), \"CKEditorConfigScript\", string.Format(\"var CKTabConfig =\\\"{0}\\\";\", Microsoft.SharePoint.Utilities.SPHttpUtility.EcmaScriptStringLiteralEncode(SPUtils.ReadConfugurationForCKEditro())), true);\r\n\t}\r\n</script>";
+            string configScriptText = "\r\n<script language=\"C#\" runat=\"server\">\r\n\tprivate void Page_Load(object sender, EventArgs e) {\r\n\t\tthis.Page.ClientScript.RegisterStartupScript(this.Page.GetType(), \"CKEditorConfigScript\", string.Format(\"var CKTabConfig =\\\"{0}\\\";\", Microsoft.SharePoint.Utilities.SPHttpUtility.EcmaScriptStringLiteralEncode(SPUtils.ReadConfugurationForCKEditro())), true);\r\n\t}\r\n</script>";
             string registerPublishing = "<%@ Register TagPrefix=\"my\" Assembly=\"CKEditorForSharePoint, Version=1.0.0.0, Culture=neutral, PublicKeyToken=2c0483256f3286a8\" Namespace=\"CKEditorForSharePoint\" %>\r\n<%@ Register Tagprefix=\"Utilities\" Namespace=\"Microsoft.SharePoint.Utilities\" Assembly=\"Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c\" %>";
-            StreamWriter swOPR;
-            StreamReader srOPR;
             foreach(string filePath in new string[] {
                         defaultPathDirectory + "\\BlackBand.master",
                         defaultPathDirectory + "\\BlackSingleLevel.master",
@@ -682,10 +657,10 @@ namespace CKEditorForSharePoint
                     }){
                 try
                 {
-                    srOPR = new StreamReader(filePath);
-                    string allText = srOPR.ReadToEnd();
-                    srOPR.Close();
-                    StringBuilder sbOPR = new StringBuilder();
+                    StreamReader sr = new StreamReader(filePath);
+                    string allText = sr.ReadToEnd();
+                    sr.Close();
+                    StringBuilder sb = new StringBuilder();
                     string start = "<%-- Start CKEditorForSharePoint --%>";
                     if (allText.Contains(start))
                         continue;
@@ -693,16 +668,16 @@ namespace CKEditorForSharePoint
 
                     string findStartMaster = @"<HTML dir=";
                     int indexMaster = allText.IndexOf(findStartMaster, StringComparison.OrdinalIgnoreCase);
-                    sbOPR.Append(allText.Substring(0, indexMaster));
-                    sbOPR.AppendLine(start).AppendLine(registerPublishing).AppendLine(end);
+                    sb.Append(allText.Substring(0, indexMaster));
+                    sb.AppendLine(start).AppendLine(registerPublishing).AppendLine(end);
                     findStartMaster = @"<WebPartPages:SPWebPartManager";
-                    int end2IndexMaster = allText.IndexOf(findStartMaster);
-                    sbOPR.Append(allText.Substring(indexMaster, end2IndexMaster - indexMaster))
-                        .Append(start).AppendLine(configScriptText3).AppendLine(end).Append(allText.Substring(end2IndexMaster));
+                    int indexWebPartManager = allText.IndexOf(findStartMaster);
+                    sb.Append(allText.Substring(indexMaster, indexWebPartManager - indexMaster))
+                        .Append(start).AppendLine(configScriptText).AppendLine(end).Append(allText.Substring(indexWebPartManager));
 
-                    swOPR = new StreamWriter(filePath, false);
-                    swOPR.WriteLine(sbOPR.ToString());
-                    swOPR.Close();
+                    StreamWriter sw = new StreamWriter(filePath, false);
+                    sw.WriteLine(sb.ToString());
+                    sw.Close();
                 }
                 catch (Exception ex)
                 {
