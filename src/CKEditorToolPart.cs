@@ -41,11 +41,11 @@ namespace CKEditorForSharePoint
             tbContent = new TextBox();
             tbContent.TextMode = TextBoxMode.MultiLine;
             tbContent.Width = Unit.Percentage(100);
-            tbContent.Height = (Unit)500;
+            tbContent.Height = 500;
             tbContent.ID = "tbContent";
 
             Label labelSep = new Label();
-            labelSep.Width = (Unit)500;
+            labelSep.Width = 500;
             labelSep.Text = "";
             labelSep.ID = "tbSep";
 
@@ -124,10 +124,10 @@ var ckeditor = CKEDITOR.replace('{2}',CKEDITOR.tools.extend(getCustomCKEditorCon
         {
             this.EnsureChildControls();
 
-            CKEditorWebPart WebPart = WebPartToEdit as CKEditorWebPart;
-            if (WebPart != null)
+            CKEditorWebPart webPart = WebPartToEdit as CKEditorWebPart;
+            if (webPart != null)
             {
-                WebPart.DisplayText = tbContent.Text;
+                webPart.DisplayText = tbContent.Text;
             }
             else
             {
@@ -140,11 +140,11 @@ var ckeditor = CKEDITOR.replace('{2}',CKEDITOR.tools.extend(getCustomCKEditorCon
         {
             this.EnsureChildControls();
 
-            CKEditorWebPart WebPart = WebPartToEdit as CKEditorWebPart;
+            CKEditorWebPart webPart = WebPartToEdit as CKEditorWebPart;
 
-            if (WebPart != null)
+            if (webPart != null)
             {
-                tbContent.Text = WebPart.DisplayText;
+                tbContent.Text = webPart.DisplayText;
             }
         }
         protected override void OnPreRender(EventArgs e)
@@ -154,7 +154,7 @@ var ckeditor = CKEDITOR.replace('{2}',CKEDITOR.tools.extend(getCustomCKEditorCon
             ClientScriptManager script = this.Page.ClientScript;
             if (!script.IsClientScriptBlockRegistered("ckeditor") && !script.IsClientScriptIncludeRegistered("ckeditor"))
             {
-		        if (SPUtils.GetEditorDebbugerConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_DEBUGGER))
+		        if (SPUtils.GetEditorDebuggerConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_DEBUGGER))
                     script.RegisterClientScriptInclude("ckeditor", "/_layouts/ckeditor/ckeditor_source.js");
 		        else
                     script.RegisterClientScriptInclude("ckeditor", "/_layouts/ckeditor/ckeditor.js");

@@ -73,8 +73,8 @@ namespace CKEditorForSharePoint
             {
                 if ((!cs.IsClientScriptBlockRegistered("ckeditor")) && (!cs.IsClientScriptIncludeRegistered("ckeditor")))
                 {
-                    bool bDebbugerActivated=GetEditorDebbugerConfig(SPContext.Current.Web,Constants.PROPERTY_BAG_DEBUGGER);
-                    if (bDebbugerActivated)
+                    bool bDebuggerActivated=GetEditorDebuggerConfig(SPContext.Current.Web,Constants.PROPERTY_BAG_DEBUGGER);
+                    if (bDebuggerActivated)
                         cs.RegisterClientScriptInclude("ckeditor", "/_layouts/ckeditor/ckeditor_source.js");
                     else
                         cs.RegisterClientScriptInclude("ckeditor", "/_layouts/ckeditor/ckeditor.js");
@@ -352,12 +352,10 @@ resizeWindow();
 
         public static string ReadConfugurationForCKEditro()
         {
-            SPSecurity.CodeToRunElevated retVal= null ;
             string tabConf = string.Empty;
             try
             {
-                if (retVal == null)
-                    retVal = new SPSecurity.CodeToRunElevated(delegate()
+                SPSecurity.RunWithElevatedPrivileges(delegate()
                     {
                         using (SPSite elevatedSite = new SPSite(SPContext.Current.Site.ID))
                         {
@@ -406,8 +404,6 @@ resizeWindow();
                             }
                         }
                     });
-
-                SPSecurity.RunWithElevatedPrivileges(retVal);
             }
             //controlled exception that we shouldn't log in any way
             catch 
@@ -418,12 +414,12 @@ resizeWindow();
 
         internal static string GetPropertyBagValue(string strKey, SPWeb web)
         {
-            string mycheckvalue = string.Empty;
+            string value = string.Empty;
             if (web.Properties.ContainsKey(strKey))
             {
-                mycheckvalue = web.Properties[strKey];
+                value = web.Properties[strKey];
             }
-            return mycheckvalue;
+            return value;
         }
 
         internal static void SetPropertyBagValue(SPWeb web, string strKey, string newValue)
@@ -471,12 +467,12 @@ resizeWindow();
 
         internal static string GetEditorSiteConfig(SPSite site, string sitePropertyName)
         {
-            string inheritKeySite = sitePropertyName + site.RootWeb.ID.ToString();
-            string configSite = GetPropertyBagValue(inheritKeySite, site.RootWeb);
+            string siteKey = sitePropertyName + site.RootWeb.ID.ToString();
+            string configSite = GetPropertyBagValue(siteKey, site.RootWeb);
             return configSite;
         }
 
-        internal static bool GetEditorDebbugerConfig(SPWeb web,string sitePropertyName )
+        internal static bool GetEditorDebuggerConfig(SPWeb web,string sitePropertyName )
         {
             string key = Constants.PROPERTY_BAG_INHERIT + web.ID.ToString();
             bool inherit = true;
@@ -484,7 +480,6 @@ resizeWindow();
             if (!string.IsNullOrEmpty(value))
                 inherit = Convert.ToBoolean(value);
             
-            key = sitePropertyName + web.ID.ToString();
             string config = string.Empty;
             if (!inherit)
             {
@@ -777,11 +772,11 @@ resizeWindow();
             {
                 WebClient wc = new WebClient();
                 wc.Credentials = CredentialCache.DefaultCredentials;
-                Stream burningStream = wc.OpenRead(Microsoft.SharePoint.Utilities.SPUrlUtility.CombineUrl(SPContext.Current.Web.Url, "/_layouts/CKEditorForSharePoint/Version.xml"));
+                Stream versionStream = wc.OpenRead(Microsoft.SharePoint.Utilities.SPUrlUtility.CombineUrl(SPContext.Current.Web.Url, "/_layouts/CKEditorForSharePoint/Version.xml"));
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
-                doc.Load(burningStream);
-                burningStream.Close();
+                doc.Load(versionStream);
+                versionStream.Close();
                 wc.Dispose();
                 XmlElement root = doc.DocumentElement;
                 release = GetVersionFromXmlNode(root);

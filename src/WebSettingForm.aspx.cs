@@ -264,20 +264,17 @@ namespace CKEditorForSharePoint
                 // Alle ViewState-Eigenschaften auf 0 setzen - Anzahl der enthaltenden Control
                 foreach (string ctrlViewState in this.controlsDictionary.Values)
                 {
-                    string viewStateString = ctrlViewState;
-                    this.ViewState[viewStateString] = 0;
+                    this.ViewState[ctrlViewState] = 0;
                 }
                 foreach (string ctrlViewState in this.fileDicControlsDictionary.Values)
                 {
-                    string viewStateString = ctrlViewState;
-                    this.ViewState[viewStateString] = 0;
+                    this.ViewState[ctrlViewState] = 0;
                 }
 
                 // Alle ViewState-Eigenschaften auf 1 setzen - Anzahl der enthaltenden Control
                 foreach (string ctrlViewState in this.fileControlsDictionary.Values)
                 {
-                    string viewStateString = ctrlViewState;
-                    this.ViewState[viewStateString] = 1;
+                    this.ViewState[ctrlViewState] = 1;
                 }
 
                 // Versuchen die Activation-Summary Daten zu laden
@@ -386,13 +383,13 @@ namespace CKEditorForSharePoint
                 {
                     editorConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CONFIG_SITE);
                     finderConfigString = SPUtils.GetEditorSiteConfig(SPContext.Current.Site, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
-                    this.cbDebugger.Checked = SPUtils.GetEditorDebbugerConfig(SPContext.Current.Site.RootWeb, Constants.PROPERTY_BAG_DEBUGGER);
+                    this.cbDebugger.Checked = SPUtils.GetEditorDebuggerConfig(SPContext.Current.Site.RootWeb, Constants.PROPERTY_BAG_DEBUGGER);
                 }
                 else
                 {
                     editorConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CONFIG, Constants.PROPERTY_BAG_CONFIG_SITE);
                     finderConfigString = SPUtils.GetEditorConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_CKFINDER_CONFIG, Constants.PROPERTY_BAG_CKFINDER_CONFIG_SITE);
-                    this.cbDebugger.Checked = SPUtils.GetEditorDebbugerConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_DEBUGGER);
+                    this.cbDebugger.Checked = SPUtils.GetEditorDebuggerConfig(SPContext.Current.Web, Constants.PROPERTY_BAG_DEBUGGER);
                 }
 
                 // Daten des Editors einsetzen
@@ -507,24 +504,21 @@ namespace CKEditorForSharePoint
                 // Alle Dynamischen Controls locken
                 foreach (string tableName in this.controlsDictionary.Keys)
                 {
-                    string tblName = tableName;
-                    Table tbl = (Table)this.FindControlRecursive(this.Page, tblName);
+                    Table tbl = (Table)this.FindControlRecursive(this.Page, tableName);
                     SetVisibility(tbl, fieldsEnabled);
                 }
 
                 // Alle Dynamischen Finder Controls locken
                 foreach (string tableName in this.fileDicControlsDictionary.Keys)
                 {
-                    string tblName = tableName;
-                    Table tbl = (Table)this.FindControlRecursive(this.Page, tblName);
+                    Table tbl = (Table)this.FindControlRecursive(this.Page, tableName);
                     SetVisibility(tbl, fieldsEnabled);
                 }
 
                 // Alle Dynamischen File Controls locken
                 foreach (string tableName in this.fileControlsDictionary.Keys)
                 {
-                    string tblName = tableName;
-                    Table tbl = (Table)this.FindControlRecursive(this.Page, tblName);
+                    Table tbl = (Table)this.FindControlRecursive(this.Page, tableName);
                     SetVisibility(tbl, fieldsEnabled);
                 }
             }
@@ -541,7 +535,7 @@ namespace CKEditorForSharePoint
         private string CreateEditorConfigXml()
         {
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(String.Format(@"<?xml version=""1.0"" encoding=""utf-8"" ?><CKEditor></CKEditor>"));
+            doc.LoadXml(@"<?xml version=""1.0"" encoding=""utf-8"" ?><CKEditor></CKEditor>");
             XmlNode ckeditor = doc.DocumentElement;
             
             // contentsCss
@@ -636,7 +630,7 @@ namespace CKEditorForSharePoint
         private string CreateFinderConfigXml()
         {
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(String.Format(@"<?xml version=""1.0"" encoding=""utf-8"" ?><CKFinder></CKFinder>"));
+            doc.LoadXml(@"<?xml version=""1.0"" encoding=""utf-8"" ?><CKFinder></CKFinder>");
             XmlNode ckfinder = doc.DocumentElement;
 
             // WebUrl
@@ -1344,42 +1338,38 @@ namespace CKEditorForSharePoint
             // Dynamic rows must be rebuilt with the same IDs on every postback before events fire.
             // Otherwise their posted text is lost and their Delete buttons raise no Click event.
             // Values come back from the posted form, so the rows are created empty here.
-            string key;
             int viewStateValue, ctrlIndex;
 
             // Controls
             foreach (string tblKey in this.controlsDictionary.Keys)
             {
-                key = tblKey;
-                viewStateValue = (int)this.ViewState[this.controlsDictionary[key]];
+                viewStateValue = (int)this.ViewState[this.controlsDictionary[tblKey]];
                 // Rows are rebuilt for indexes 0 to count-1, including rows hidden by Delete. The
                 // count is never decreased, so later row IDs stay unique.
                 for (ctrlIndex = 0; ctrlIndex < viewStateValue; ctrlIndex++)
                 {
-                    CreateDicControl((Table)this.FindControlRecursive(this.Page, key), ctrlIndex, "");
+                    CreateDicControl((Table)this.FindControlRecursive(this.Page, tblKey), ctrlIndex, "");
                 }
             }
 
             // Finder Controls
             foreach (string tblKey in this.fileDicControlsDictionary.Keys)
             {
-                key = tblKey;
-                viewStateValue = (int)this.ViewState[this.fileDicControlsDictionary[key]];
+                viewStateValue = (int)this.ViewState[this.fileDicControlsDictionary[tblKey]];
                 for (ctrlIndex = 0; ctrlIndex < viewStateValue; ctrlIndex++)
                 {
-                    CreateFileDicControl((Table)this.FindControlRecursive(this.Page, key), ctrlIndex, "");
+                    CreateFileDicControl((Table)this.FindControlRecursive(this.Page, tblKey), ctrlIndex, "");
                 }
             }
 
             // File Controls
             foreach (string tblKey in this.fileControlsDictionary.Keys)
             {
-                key = tblKey;
-                viewStateValue = (int)this.ViewState[this.fileControlsDictionary[key]];
+                viewStateValue = (int)this.ViewState[this.fileControlsDictionary[tblKey]];
                 // Every fixed file table holds exactly one row, built at index 1. This matches the
                 // starting ViewState value of 1 and CreateFileTable's use of it, so the rebuilt
                 // IDs line up with the posted ones.
-                CreateFileControl((Table)this.FindControlRecursive(this.Page, key), 1, "");
+                CreateFileControl((Table)this.FindControlRecursive(this.Page, tblKey), 1, "");
             }
         }
 
@@ -1514,7 +1504,6 @@ namespace CKEditorForSharePoint
             doc.Load(stream);
             stream.Close();
             client.Dispose();
-            string InnerXml = doc.InnerXml;
             // tbToolbar im WebSettingForm.aspx mit Inhalt der XML-Datei füllen
             this.tbToolbar.Text = XmlUtil.GetNodeValue(doc, "CKEditor/toolbar", "");
         }
@@ -1534,7 +1523,6 @@ namespace CKEditorForSharePoint
             doc.Load(stream);
             stream.Close();
             client.Dispose();
-            string InnerXml = doc.InnerXml;
             // tbToolbarBasic im WebSettingForm.aspx mit Inhalt der XML-Datei füllen
             this.tbToolbarBasic.Text = XmlUtil.GetNodeValue(doc, "CKEditor/toolbar_basic", "");
         }
