@@ -41,9 +41,9 @@ namespace CKEditorForSharePoint {
 			// derive html editor type and whatsoever
 			SPRichTextMode richTextMode = SPRichTextMode.Compatible;
 			if (Parent.NamingContainer is BaseFieldControl) {
-				BaseFieldControl thisCurrenField = (BaseFieldControl)Parent.NamingContainer;
+				BaseFieldControl fieldControl = (BaseFieldControl)Parent.NamingContainer;
 
-				SPFieldMultiLineText multilineTextField = ((FieldMetadata)thisCurrenField).Field as SPFieldMultiLineText;
+				SPFieldMultiLineText multilineTextField = fieldControl.Field as SPFieldMultiLineText;
 				richTextMode = SPRichTextMode.Compatible;
 				if (multilineTextField != null)
 					richTextMode = multilineTextField.RichTextMode;

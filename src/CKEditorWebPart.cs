@@ -62,15 +62,15 @@ namespace CKEditorForSharePoint {
 
 				// load html editor if necessary
 				// help text
-				string shaEditHook;
+				string editLinkStart;
 				if (SPFarm.Local.BuildVersion.Major == 14) {
-					shaEditHook = "<a href=\"javascript:if(SP.Ribbon != undefined){MSOTlPn_ShowToolPane2Wrapper('Edit', this, '" + ID + "')}\">";
+					editLinkStart = "<a href=\"javascript:if(SP.Ribbon != undefined){MSOTlPn_ShowToolPane2Wrapper('Edit', this, '" + ID + "')}\">";
 				} else {
-					shaEditHook = "<a href=\"javascript:MSOTlPn_ShowToolPane2Wrapper('Edit', this, '" + ID + "')\">";
+					editLinkStart = "<a href=\"javascript:MSOTlPn_ShowToolPane2Wrapper('Edit', this, '" + ID + "')\">";
 				}
 
 				lblHelp = new Label();
-				lblHelp.Text = string.Format("<P><DIV class=\"UserGeneric\">" + SPUtils.GetResource(SPContext.Current.Web, "CKEditorWebPartHelpText") + "</DIV></P>", shaEditHook, "</a>");
+				lblHelp.Text = string.Format("<P><DIV class=\"UserGeneric\">" + SPUtils.GetResource(SPContext.Current.Web, "CKEditorWebPartHelpText") + "</DIV></P>", editLinkStart, "</a>");
 				if (string.IsNullOrEmpty(DisplayText)) {
 					Controls.Add(lblHelp);
 
